@@ -213,7 +213,7 @@ public partial class FilePaneViewModel : ViewModelBase
             return;
         }
         // Dosya açılınca doğrudan transfer istenir (yerel panelde yükle, uzak panelde indir).
-        var yon = YerelMi ? TransferYonu.Yukle : TransferYonu.Indir;
+        var yon = YerelMi ? TransferYonu.Yukleme : TransferYonu.Indirme;
         DirekTransferIstendi?.Invoke(this, new TransferIstegi(oge, yon, MevcutDizin));
     }
 

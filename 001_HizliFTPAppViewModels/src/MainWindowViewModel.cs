@@ -90,7 +90,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		TransferKuyruk.TransferBitti += yon => Dispatcher.UIThread.InvokeAsync(async () =>
 		{
 			// Klasör düzeyi veya toplu transfer bitince ilgili paneli yenile
-			if (yon == TransferYonu.Yukle)
+			if (yon == TransferYonu.Yukleme)
 				await UzakPane.YenileAsync();
 			else
 				await YerelPane.YenileAsync();
@@ -160,13 +160,13 @@ public partial class MainWindowViewModel : ViewModelBase
 	[RelayCommand]
 	private void YuklemeBaslat()
 	{
-		YerelPane.DirekTransferBaslat(TransferYonu.Yukle);
+		YerelPane.DirekTransferBaslat(TransferYonu.Yukleme);
 	}
 
 	[RelayCommand]
 	private void IndirmeBaslat()
 	{
-		UzakPane.DirekTransferBaslat(TransferYonu.Indir);
+		UzakPane.DirekTransferBaslat(TransferYonu.Indirme);
 	}
 
 	// Direkt yükleme: seçili dosyayı mevcut uzak dizine yükle (varsayılan ad ile)
@@ -255,8 +255,8 @@ public partial class MainWindowViewModel : ViewModelBase
 			{
 				await _aktifProtokol.YukleKlasorAsync(
 					yerelDosya, uzakHedef,
-					varsayilanCakismaKarari: CakismaKarari.Ask,
-					cakismaSorusu: async (dosyaAdi, kl) =>
+					cakismaKarari: CakismaKarari.SorSorulmadi,
+					cakismaSorCallback: async (dosyaAdi, kl) =>
 						await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
 							CakismaDiyalogu.SorAsync(dosyaAdi, kl)));
 			}
@@ -273,7 +273,7 @@ public partial class MainWindowViewModel : ViewModelBase
 						CakismaDiyalogu.SorAsync(ad, false));
 					// Only the two skip answers stop this single file. Every other answer goes on
 					// to overwrite.
-					if (karar is CakismaKarari.Atla or CakismaKarari.TumunuAtla)
+					if (karar is CakismaKarari.Atla or CakismaKarari.HepsiniAtla)
 					{
 						Log.Ekle("Atlandı: " + ad);
 						return;
@@ -307,8 +307,8 @@ public partial class MainWindowViewModel : ViewModelBase
 			{
 				await _aktifProtokol.IndirKlasorAsync(
 					uzakDosya, yerelHedef,
-					varsayilanCakismaKarari: CakismaKarari.Ask,
-					cakismaSorusu: async (dosyaAdi, kl) =>
+					cakismaKarari: CakismaKarari.SorSorulmadi,
+					cakismaSorCallback: async (dosyaAdi, kl) =>
 						await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
 							CakismaDiyalogu.SorAsync(dosyaAdi, kl)));
 			}
@@ -320,7 +320,7 @@ public partial class MainWindowViewModel : ViewModelBase
 				{
 					var karar = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
 						CakismaDiyalogu.SorAsync(ad, false));
-					if (karar is CakismaKarari.Atla or CakismaKarari.TumunuAtla)
+					if (karar is CakismaKarari.Atla or CakismaKarari.HepsiniAtla)
 					{
 						Log.Ekle("Atlandı: " + ad);
 						return;

@@ -83,7 +83,7 @@ public partial class SenkronizasyonViewModel : ViewModelBase
         if (_protokol == null) return;
         // Any value other than "uzaga", including null, falls through to copying from remote to
         // local.
-        var hedefYon = yon == "uzaga" ? SenkronYon.YerelUzaga : SenkronYon.UzakYerele;
+        var hedefYon = yon == "uzaga" ? SenkronYon.YereldenUzaga : SenkronYon.UzaktanYerele;
         // Snapshot of the ticked rows taken before copying, so later ticking does not change the
         // running batch.
         var seciliFarklar = Farklar.Where(x => x.Secili).Select(x => x.Fark).ToList();
@@ -162,17 +162,17 @@ public partial class SenkronSatirViewModel : ViewModelBase
 
     public string DurumMetni => Fark.Durum switch
     {
-        SenkronDurum.SadeYerelde => "Sadece Yerelde",
-        SenkronDurum.SadeUzakta  => "Sadece Uzakta",
-        SenkronDurum.Degisik     => "Değişik",
+        SenkronDurum.SadaceYerelde => "Sadece Yerelde",
+        SenkronDurum.SadaceUzakta  => "Sadece Uzakta",
+        SenkronDurum.Degisik       => "Değişik",
         _                        => "-"
     };
 
     public string DurumRengi => Fark.Durum switch
     {
-        SenkronDurum.SadeYerelde => "#A6E3A1",  // yeşil — sunucuya gidecek
-        SenkronDurum.SadeUzakta  => "#89B4FA",  // mavi — yereline gelecek
-        SenkronDurum.Degisik     => "#F9E2AF",  // sarı — farklı içerik
+        SenkronDurum.SadaceYerelde => "#A6E3A1",  // yeşil — sunucuya gidecek
+        SenkronDurum.SadaceUzakta  => "#89B4FA",  // mavi — yereline gelecek
+        SenkronDurum.Degisik       => "#F9E2AF",  // sarı — farklı içerik
         _                        => "#6C7086"
     };
 

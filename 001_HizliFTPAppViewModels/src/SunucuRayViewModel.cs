@@ -15,7 +15,7 @@ public partial class SunucuRayViewModel : ViewModelBase
     private readonly IProfileStore _profileStore;
 
     /// <summary>Kart ViewModel'lerinden üst ViewModel'e bağlantı bildirimi.</summary>
-    public event EventHandler<(SunucuKartViewModel kart, ITransferProtocol protokol)>? BaglantiKuruldu;
+    public event EventHandler<(SunucuKartViewModel Kart, ITransferProtocol? Protokol)>? BaglantiKuruldu;
 
     public ObservableCollection<SunucuKartViewModel> Sunucular { get; } = new();
 

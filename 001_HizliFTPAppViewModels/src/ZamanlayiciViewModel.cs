@@ -148,7 +148,7 @@ namespace HizliFTP.App.ViewModels
                     var farklar = await _senkronServis.KarsilastirAsync(
                         gorev.YerelKlasor, gorev.UzakKlasor, _protokol);
 
-                    await _senkronServis.SenkronizeEtAsync(farklar, SenkronYon.YerelToUzak, _protokol);
+                    await _senkronServis.SenkronizeEtAsync(farklar, SenkronYon.YereldenUzaga, _protokol);
 
                     gorev.SonCalisma = DateTime.Now;
                     gorev.SonDurum = $"OK — {farklar.Count} dosya işlendi";

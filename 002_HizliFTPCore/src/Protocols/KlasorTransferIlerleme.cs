@@ -4,8 +4,8 @@ namespace HizliFTP.Core.Protocols;
 
 /// <summary>Klasör aktarımı sırasında bildirilen ilerleme durumu.</summary>
 public record KlasorTransferIlerleme(
-    int ToplamDosya,
+    int ToplamDosyaSayisi,
     int TamamlananDosya,
-    string MevcutDosya,
-    long ToplamBayt,
-    long AktarilanBayt);
+    string GuncelDosyaAdi,
+    long ToplamBoyutBayt,
+    long AktarilmisBayt);

@@ -60,7 +60,7 @@ public sealed class SenkronizasyonServisi
             else
             {
                 sonuclar.Add(new SenkronFarki(dosyaAdi, yerel, uzakYol,
-                    SenkronDurum.SadeceYerel,
+                    SenkronDurum.SadaceYerelde,
                     yerelInfo.Length, 0,
                     yerelInfo.LastWriteTimeUtc, null));
             }
@@ -82,7 +82,7 @@ public sealed class SenkronizasyonServisi
                     continue;
                 sonuclar.Add(new SenkronFarki(
                     uzak.Ad, yerelYol, uzak.TamYol,
-                    SenkronDurum.SadeceUzak,
+                    SenkronDurum.SadaceUzakta,
                     0, uzak.Boyut,
                     null, uzak.SonDegistirme));
             }
@@ -130,16 +130,16 @@ public sealed class SenkronizasyonServisi
 
             try
             {
-                if (yon == SenkronYon.YereleGonder)
+                if (yon == SenkronYon.YereldenUzaga)
                 {
                     // Remote-only entries are ignored when uploading, and local-only ones when
                     // downloading; changed files go either way and overwrite the other side.
-                    if (f.Durum is SenkronDurum.SadeceYerel or SenkronDurum.Degisik)
+                    if (f.Durum is SenkronDurum.SadaceYerelde or SenkronDurum.Degisik)
                         await protokol.YukleAsync(f.YerelYol, f.UzakYol, null, iptal);
                 }
                 else
                 {
-                    if (f.Durum is SenkronDurum.SadeceUzak or SenkronDurum.Degisik)
+                    if (f.Durum is SenkronDurum.SadaceUzakta or SenkronDurum.Degisik)
                     {
                         // Creates the local folder if it was missing at comparison time.
                         var dir = Path.GetDirectoryName(f.YerelYol);

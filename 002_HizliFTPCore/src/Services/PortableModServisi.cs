@@ -1,0 +1,16 @@
+namespace HizliFTP.Core.Services;
+
+/// <summary>
+/// Program klasöründe portable.txt varsa veriler program yanındaki "Veri" klasöründe,
+/// yoksa kullanıcının uygulama verisi klasöründe tutulur.
+/// </summary>
+public static class PortableModServisi
+{
+    public static bool PortableMod => File.Exists(Path.Combine(AppContext.BaseDirectory, "portable.txt"));
+
+    public static string VeriDizini => PortableMod
+        ? Path.Combine(AppContext.BaseDirectory, "Veri")
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HizliFTP");
+
+    public static string DosyaYolu(string ad) => Path.Combine(VeriDizini, ad);
+}
