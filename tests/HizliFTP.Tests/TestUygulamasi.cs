@@ -23,7 +23,7 @@ public static class TestUygulamasi
 
     /// <summary>Ayrı bir profil dosyasıyla çalışan ana ViewModel.</summary>
     public static MainWindowViewModel AnaViewModel() =>
-        new(new LocalizationService(), new SifreliProfileStore(Path.Combine(GeciciKlasor(), "profiller.json")));
+        new(new LocalizationService(), new SifreliProfileStore(dosyaYolu: Path.Combine(GeciciKlasor(), "profiller.json")));
 
     /// <summary>Koşul sağlanana ya da süre dolana kadar UI iş parçacığını döndürür.</summary>
     public static async Task BekleAsync(Func<bool> kosul, int saniye = 20)

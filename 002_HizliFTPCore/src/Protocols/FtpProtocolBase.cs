@@ -251,7 +251,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
     // ── RESUME DESTEKLİ TRANSFER ─────────────────────────────────────────
 
     /// <summary>
-    /// Yerel dosyayı uzak dosyanın sonuna ekleyerek yükler.
+    /// Yarım kalmış uzak dosyayı kaldığı yerden (eksik kısmını ekleyerek) sürdürür.
     /// </summary>
     public async Task YukleResumeAsync(
         string yerelDosya,
@@ -268,7 +268,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
         try
         {
             await _istemci!.UploadFile(yerelDosya, uzakHedef,
-                existsMode: FtpRemoteExists.AddToEnd,
+                existsMode: FtpRemoteExists.Resume,
                 createRemoteDir: true,
                 verifyOptions: FtpVerify.None,
                 progress: ftpRapor,
@@ -278,7 +278,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
         {
             await YenidenBaglanAsync(iptal);
             await _istemci!.UploadFile(yerelDosya, uzakHedef,
-                existsMode: FtpRemoteExists.AddToEnd,
+                existsMode: FtpRemoteExists.Resume,
                 createRemoteDir: true,
                 verifyOptions: FtpVerify.None,
                 progress: ftpRapor,

@@ -151,10 +151,8 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
     public async Task ChmodAsync(string uzakYol, int mod, CancellationToken iptal = default)
     {
         IstemciKontrol();
-        // mod örneğin 755 → 0755 (octal)
-        var bilgi = mod.ToString();
-        var ondalik = Convert.ToInt16(bilgi, 8);
-        await Task.Run(() => _istemci!.ChangePermissions(uzakYol, ondalik), iptal);
+        // mod örneğin 755: SSH.NET sayının ondalık basamaklarını octal basamak olarak okur, olduğu gibi verilir
+        await Task.Run(() => _istemci!.ChangePermissions(uzakYol, (short)mod), iptal);
     }
 
     public async Task<bool> UzaktaVarMiAsync(string uzakYol, CancellationToken iptal = default)
