@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using Avalonia.Styling;
 using HizliFTP.App.ViewModels;
 using HizliFTP.App.Views;
 
@@ -15,10 +14,7 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime masaustu)
         {
-            var viewModel = new MainWindowViewModel();
-            viewModel.TemaToggleIstendi += (_, koyu) =>
-                RequestedThemeVariant = koyu ? ThemeVariant.Dark : ThemeVariant.Light;
-            masaustu.MainWindow = new MainWindow { DataContext = viewModel };
+            masaustu.MainWindow = new MainWindow { DataContext = new MainWindowViewModel() };
         }
 
         base.OnFrameworkInitializationCompleted();

@@ -99,6 +99,7 @@ public partial class FilePaneViewModel : ViewModelBase
         if (yerelMi)
         {
             BagliMi = true;
+            AgacKokleriniDoldur();
             var baslangic = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             if (string.IsNullOrEmpty(baslangic) || !Directory.Exists(baslangic))
                 baslangic = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -437,17 +438,8 @@ public partial class FilePaneViewModel : ViewModelBase
                 // still added.
                 try { Ekle(d.RootDirectory.FullName); } catch { }
             }
-            foreach (var ozel in new[]
-            {
-                Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
-                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "İndirilenler"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"),
-                Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
-            })
-            {
-                if (!string.IsNullOrEmpty(ozel) && Directory.Exists(ozel)) Ekle(ozel);
-            }
+            foreach (var ozel in OzelKlasorler())
+                Ekle(ozel);
         }
         else
         {
@@ -488,6 +480,28 @@ public partial class FilePaneViewModel : ViewModelBase
         foreach (var h in hiyerarsi) Ekle(h);
 
         foreach (var y in YolGecmisi) Ekle(y);
+    }
+
+    /// <summary>Masaüstü, belgeler, indirilenler ve resimler gibi var olan özel klasörler.</summary>
+    private static IEnumerable<string> OzelKlasorler() => new[]
+    {
+        Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "İndirilenler"),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"),
+        Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
+    }.Where(ozel => !string.IsNullOrEmpty(ozel) && Directory.Exists(ozel));
+
+    /// <summary>Yerel ağacın köklerini sürücüler ve özel klasörlerle doldurur.</summary>
+    private void AgacKokleriniDoldur()
+    {
+        foreach (var d in DriveInfo.GetDrives())
+        {
+            try { AgacKokleri.Add(new KlasorAgaciOgesiViewModel(d.Name, d.RootDirectory.FullName, AgacDugumTuru.Surucu) { SecildiCallback = AgacSecimCallback }); }
+            catch { }
+        }
+        foreach (var ozel in OzelKlasorler())
+            AgacKokleri.Add(new KlasorAgaciOgesiViewModel(Path.GetFileName(ozel), ozel, AgacDugumTuru.Ozel) { SecildiCallback = AgacSecimCallback });
     }
 
     private void YolGecmisiEkle(string dizin)

@@ -17,6 +17,7 @@ public partial class MainWindowViewModel : ViewModelBase
 	private readonly ILocalizationService _lokalizasyon;
 	private readonly BantGenisligiServisi _bantGenisligiServisi = new();
 	private ITransferProtocol? _aktifProtokol;
+	private SunucuKartViewModel? _aktifKart;
 
 	[ObservableProperty]
 	private string _baslik = "⚡ Torsaren Hızlı FTP";
@@ -66,6 +67,16 @@ public partial class MainWindowViewModel : ViewModelBase
 		TransferKuyruk.LogAyarla(Log);
 
 		SunucuRay.BaglantiKuruldu += async (_, args) => await SunucuBaglandi(args.Kart, args.Protokol);
+		SunucuRay.BaglantiKesildi += (_, kart) =>
+		{
+			FxpTransfer.SunucuKaldir(kart.Profil.Host + ":" + kart.Profil.Port);
+			// Only the card whose connection is active empties the remote pane.
+			if (kart != _aktifKart) return;
+			_aktifKart = null;
+			_aktifProtokol = null;
+			UzakPane.ProtokolBaglantiKes();
+			Log.Ekle("Bağlantı kesildi: " + kart.Profil.Host);
+		};
 		YerelPane.TransferIstendi += async (_, istek) => await YuklemeYap(istek);
 		UzakPane.TransferIstendi += async (_, istek) => await IndirmeYap(istek);
 
@@ -456,6 +467,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		// The active protocol is swapped before the queue, scheduler and panes are told. Each new
 		// connection replaces the one used by every direct transfer.
 		_aktifProtokol = protokol;
+		_aktifKart = kart;
 		TransferKuyruk.ProtokolAyarla(protokol);
 		Zamanlayici.ProtokolAyarla(protokol);
 

@@ -16,6 +16,7 @@ public partial class SunucuRayViewModel : ViewModelBase
 
     /// <summary>Kart ViewModel'lerinden üst ViewModel'e bağlantı bildirimi.</summary>
     public event EventHandler<(SunucuKartViewModel Kart, ITransferProtocol? Protokol)>? BaglantiKuruldu;
+    public event EventHandler<SunucuKartViewModel>? BaglantiKesildi;
 
     public ObservableCollection<SunucuKartViewModel> Sunucular { get; } = new();
 
@@ -237,9 +238,10 @@ public partial class SunucuRayViewModel : ViewModelBase
     private SunucuKartViewModel KartOlustur(ServerProfile profil)
     {
         var kart = new SunucuKartViewModel(profil);
-        // Re-raises each card's connection event with this view model as sender, so the parent
+        // Re-raises each card's connection events with this view model as sender, so the parent
         // subscribes once here instead of to every card.
         kart.BaglantiKuruldu += (_, args) => BaglantiKuruldu?.Invoke(this, args);
+        kart.BaglantiKesildi += (_, k) => BaglantiKesildi?.Invoke(this, k);
         return kart;
     }
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using HizliFTP.App.ViewModels;
+using HizliFTP.Core.Models;
 using HizliFTP.Core.Services;
 
 [assembly: AvaloniaTestApplication(typeof(HizliFTP.Tests.TestUygulamasi))]
@@ -24,6 +25,32 @@ public static class TestUygulamasi
     /// <summary>Ayrı bir profil dosyasıyla çalışan ana ViewModel.</summary>
     public static MainWindowViewModel AnaViewModel() =>
         new(new LocalizationService(), new SifreliProfileStore(dosyaYolu: Path.Combine(GeciciKlasor(), "profiller.json")));
+
+    /// <summary>
+    /// Sunucu rayından bir profil ekleyip kartı bağlar; uzak panel ev dizininde yeni ve boş bir klasörde açılır.
+    /// </summary>
+    public static async Task<MainWindowViewModel> BagliViewModelAsync(Protocol tur, MainWindowViewModel? vm = null, bool ikinci = false)
+    {
+        vm ??= AnaViewModel();
+        var ray = vm.SunucuRay;
+        ray.SunucuEkleDiyaloguAcCommand.Execute(null);
+        ray.YeniProtokolSecim = tur.ToString().ToUpperInvariant();
+        (ray.YeniHost, ray.YeniPort, ray.YeniKullaniciAdi, ray.YeniSifre, ray.YeniUzakDizin) =
+            (Sunucu.Host, Sunucu.Port(tur, ikinci), Sunucu.Kullanici, Sunucu.Sifre, Sunucu.EvDizini);
+        await ray.SunucuKaydetCommand.ExecuteAsync(null);
+        var kart = ray.Sunucular[^1];
+        await kart.BaglanCommand.ExecuteAsync(null);
+        Assert.True(kart.BagliMi, kart.HataMesaji);
+        await BekleAsync(() => vm.UzakPane.MevcutDizin == Sunucu.EvDizini && !vm.UzakPane.Yukleniyor);
+        var uzak = Sunucu.UzakYol("vm");
+        await kart.AktifProtokol!.DizinOlusturAsync(uzak);
+        await vm.UzakPane.DizineGitAsync(uzak);
+        return vm;
+    }
+
+    /// <summary>Paneldeki adı verilen öğeyi seçer.</summary>
+    public static DosyaOgesiViewModel Sec(FilePaneViewModel pane, string ad) =>
+        pane.SeciliOge = pane.Ogeler.Single(o => o.Ad == ad);
 
     /// <summary>Koşul sağlanana ya da süre dolana kadar UI iş parçacığını döndürür.</summary>
     public static async Task BekleAsync(Func<bool> kosul, int saniye = 20)
