@@ -51,9 +51,11 @@ public class ProtokolTestleri
             await File.WriteAllTextAsync(Path.Combine(yerel, ad), "ilk " + ad);
         var uzak = Sunucu.UzakYol("klasor");
 
-        KlasorTransferIlerleme? son = null;
-        await p.YukleKlasorAsync(yerel, uzak, ilerleme: new SyncIlerleme<KlasorTransferIlerleme>(i => son = i));
-        Assert.Equal((3, 3), (son!.ToplamDosyaSayisi, son.TamamlananDosya));
+        // SFTP'nin parça bildirimleri son bildirimden sonra da gelebilir; en yüksek tamamlanan sayılır.
+        var (toplam, tamamlanan) = (0, 0);
+        await p.YukleKlasorAsync(yerel, uzak, ilerleme: new SyncIlerleme<KlasorTransferIlerleme>(i =>
+            (toplam, tamamlanan) = (i.ToplamDosyaSayisi, Math.Max(tamamlanan, i.TamamlananDosya))));
+        Assert.Equal((3, 3), (toplam, tamamlanan));
 
         // Yerel dosyalar değişir; ikinci yüklemede ilk çakışmada "hepsini atla" denir.
         foreach (var ad in new[] { "a.txt", "b.txt", "alt/c.txt" })
