@@ -13,10 +13,14 @@ public partial class TransferKuyrukViewModel : ViewModelBase
     private LogServisi? _log;
     private ITransferProtocol? _protokol;
     private Task _sonIs = Task.CompletedTask;
+    private int _bekleyenIs;
 
     public ObservableCollection<TransferJob> Isler { get; } = new();
 
     public event Func<string, bool, Task<CakismaKarari>>? CakismaKarariIstendi;
+    /// <summary>
+    /// Kuyruk boşalınca son işin yönüyle yayınlanır; panel yenilemesi sonraki işle aynı bağlantıyı paylaşmaz.
+    /// </summary>
     public event Action<TransferYonu>? TransferBitti;
 
     public void LogAyarla(LogServisi log) => _log = log;
@@ -58,6 +62,7 @@ public partial class TransferKuyrukViewModel : ViewModelBase
     {
         var islem = new TransferJob { Yon = yon, KaynakYol = kaynak, HedefYol = hedef, ToplamBoyut = boyut };
         Isler.Add(islem);
+        _bekleyenIs++;
         // Her iş bir öncekinin bitmesini bekler; böylece işler eklenme sırasıyla çalışır.
         _sonIs = CalistirAsync(_sonIs, islem, aktar);
         return _sonIs;
@@ -92,7 +97,7 @@ public partial class TransferKuyrukViewModel : ViewModelBase
         }
         islem.BitisZamani = DateTime.Now;
         Yenile(islem);
-        TransferBitti?.Invoke(islem.Yon);
+        if (--_bekleyenIs == 0) TransferBitti?.Invoke(islem.Yon);
     }
 
     private async Task<bool> AtlansinMiAsync(string yol)

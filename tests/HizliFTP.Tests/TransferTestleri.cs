@@ -105,7 +105,6 @@ public class TransferTestleri
         await TestUygulamasi.BekleAsync(() => Uzakta(vm, "klasor") && Uzakta(vm, "a.txt"));
 
         Directory.Delete(Path.Combine(yerel, "klasor"), true);
-        vm.UzakPane.TransferBaslat(TransferYonu.Indirme);
         TestUygulamasi.Sec(vm.UzakPane, "klasor");
         vm.UzakPane.TransferBaslat(TransferYonu.Indirme);
         TestUygulamasi.Sec(vm.UzakPane, "a.txt");
@@ -115,7 +114,8 @@ public class TransferTestleri
         await TestUygulamasi.BekleAsync(() => kuyruk.Isler.Count == 4 && kuyruk.Isler[3].Durum == TransferStatus.Iptal);
         Assert.Equal(TransferStatus.Tamamlandi, kuyruk.Isler[2].Durum);
         Assert.Equal("yerel b", await File.ReadAllTextAsync(Path.Combine(yerel, "klasor", "b.txt")));
-        Assert.Equal(new[] { TransferYonu.Yukleme, TransferYonu.Yukleme, TransferYonu.Indirme, TransferYonu.Indirme }, bitenler);
+        // Her toplu aktarım kuyruk boşalınca bir kez bildirilir.
+        Assert.Equal(new[] { TransferYonu.Yukleme, TransferYonu.Indirme }, bitenler);
     }
 
     [AvaloniaFact]
