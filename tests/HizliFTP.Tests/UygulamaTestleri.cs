@@ -124,7 +124,6 @@ public class UygulamaTestleri
     [AvaloniaFact]
     public async Task Kart_yanlis_parolada_hata_gosterir()
     {
-        var vm = TestUygulamasi.AnaViewModel();
         var kart = new SunucuKartViewModel(Sunucu.Profil(Protocol.Sftp));
         kart.Profil.Sifre = "yanlis";
         await kart.BaglanCommand.ExecuteAsync(null);
