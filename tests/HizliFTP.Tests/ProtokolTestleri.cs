@@ -139,10 +139,15 @@ public class ProtokolTestleri
         var hedefYol = Sunucu.UzakYol("fxp-hedef");
         await kaynak.YukleAsync(yerel, kaynakYol);
 
+        // Aynı iki bağlantı üzerinden art arda iki kopya: yanıtlar kaymamalı.
         await kaynak.FxpTransferAsync(hedef, kaynakYol, hedefYol);
+        await kaynak.FxpTransferAsync(hedef, kaynakYol, hedefYol + "-2");
 
-        await hedef.IndirAsync(hedefYol, yerel + ".geri");
-        Assert.Equal("sunucudan sunucuya", await File.ReadAllTextAsync(yerel + ".geri"));
+        foreach (var yol in new[] { hedefYol, hedefYol + "-2" })
+        {
+            await hedef.IndirAsync(yol, yerel + ".geri");
+            Assert.Equal("sunucudan sunucuya", await File.ReadAllTextAsync(yerel + ".geri"));
+        }
         await hedef.BaglantiKesAsync();
         await Assert.ThrowsAsync<InvalidOperationException>(() => kaynak.FxpTransferAsync(hedef, kaynakYol, hedefYol));
         await kaynak.SilAsync(kaynakYol, false);

@@ -44,7 +44,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                                                     : FtpDataConnectionType.AutoActive,
                 RetryAttempts                  = 3,
                 SocketKeepAlive                = true,
-                StaleDataCheck                 = false,
+                StaleDataCheck                 = true,
                 // Zaman aşımları
                 ReadTimeout                    = 30_000,
                 ConnectTimeout                 = 15_000,
