@@ -18,8 +18,12 @@ public partial class AyarlarViewModel : ViewModelBase
     [ObservableProperty] private string _durumMesaji = string.Empty;
     [ObservableProperty] private bool _portableMod;
     [ObservableProperty] private string _veriDizini = string.Empty;
+    [ObservableProperty] private bool _anaParolaSorAcik;
 
     public Window? PencereReferansi { get; set; }
+
+    /// <summary>İçe aktarma ya da açılışta verilen ana parola kayıtlı profilleri değiştirdiğinde.</summary>
+    public event EventHandler? ProfillerDegisti;
 
     public AyarlarViewModel(SifreliProfileStore profileStore)
     {
@@ -43,6 +47,32 @@ public partial class AyarlarViewModel : ViewModelBase
     {
         Acik = false;
     }
+
+    /// <summary>Açılışta: kayıtlı parolalar mevcut anahtarla açılmıyorsa ana parolayı sorar.</summary>
+    public async Task AnaParolaGerekirseSorAsync()
+    {
+        AnaParolaSorAcik = await _profileStore.AnaParolaGerekliMiAsync();
+    }
+
+    [RelayCommand]
+    private async Task AnaParolaAcAsync()
+    {
+        // The store only takes the password when every saved password opens with it; nothing is
+        // re-encrypted.
+        if (!await _profileStore.AnaParolaVerAsync(AnaParola))
+        {
+            DurumMesaji = "Ana parola yanlış.";
+            return;
+        }
+
+        AnaParolaAktif = true;
+        AnaParola = string.Empty;
+        AnaParolaSorAcik = false;
+        ProfillerDegisti?.Invoke(this, EventArgs.Empty);
+    }
+
+    [RelayCommand]
+    private void AnaParolaSorKapat() => AnaParolaSorAcik = false;
 
     [RelayCommand]
     private async Task AnaParolaKaydetAsync()
@@ -138,6 +168,7 @@ public partial class AyarlarViewModel : ViewModelBase
             var parola = AnaParolaAktif && !string.IsNullOrEmpty(AnaParola) ? AnaParola : null;
             var adet = await _profileStore.IceAktarAsync(dosya[0].Path.LocalPath, parola);
             DurumMesaji = $"{adet} profil içe aktarıldı.";
+            ProfillerDegisti?.Invoke(this, EventArgs.Empty);
         }
         catch (System.UnauthorizedAccessException)
         {

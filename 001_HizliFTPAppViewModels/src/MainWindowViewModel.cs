@@ -61,6 +61,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		_lokalizasyon.DilDegisti += (_, dilKodu) => DilGuncelle(dilKodu);
 
 		SunucuRay = new SunucuRayViewModel(profileStore);
+		Ayarlar.ProfillerDegisti += async (_, _) => await SunucuRay.ProfillerYukleAsync();
 		YerelPane = new FilePaneViewModel(true);
 		UzakPane = new FilePaneViewModel(false);
 		TransferKuyruk = new TransferKuyrukViewModel();
@@ -454,6 +455,7 @@ public partial class MainWindowViewModel : ViewModelBase
 	private async Task BaslangicYukleAsync()
 	{
 		await SunucuRay.ProfillerYukleAsync();
+		await Ayarlar.AnaParolaGerekirseSorAsync();
 		// On Windows the local pane opens at the "\" root location. Other platforms open in the
 		// user profile folder.
 		var baslangic = Environment.OSVersion.Platform == PlatformID.Win32NT

@@ -35,8 +35,8 @@ public partial class SunucuKartViewModel : ViewModelBase
     /// <summary>Profil güncellenince kart etiketlerini yenile.</summary>
     public void ProfilGuncel()
     {
-        // Raises change notices for the whole profile and the derived label, since Profil itself
-        // is a fixed reference.
+        // Profil is a fixed reference, so a view does not re-read Profil.Ad/Host/Port on this
+        // notice alone; the rail also puts the card back into its slot of the list.
         OnPropertyChanged(nameof(Profil));
         OnPropertyChanged(nameof(ProtokolEtiketi));
     }

@@ -112,10 +112,6 @@ public partial class SunucuRayViewModel : ViewModelBase
         var p = kart.Profil;
         YeniAd = p.Ad;
         YeniHost = p.Host;
-        // Assigned before YeniProtokolSecim on purpose: setting the protocol fires
-        // OnYeniProtokolSecimChanged, which overwrites YeniPort with the protocol default (22, 990
-        // or 21), so a saved custom port such as 2222 is replaced when the protocol changes.
-        YeniPort = p.Port;
         YeniKullaniciAdi = p.KullaniciAdi;
         YeniSifre = p.Sifre;
         YeniProtokolSecim = p.Protokol switch
@@ -124,6 +120,9 @@ public partial class SunucuRayViewModel : ViewModelBase
             Protocol.Ftps => "FTPS",
             _ => "FTP"
         };
+        // Assigned after YeniProtokolSecim: setting the protocol fires OnYeniProtokolSecimChanged,
+        // which writes the protocol default (22, 990 or 21), so the saved port must come last.
+        YeniPort = p.Port;
         YeniUzakDizin = p.UzakBaslangicDizini;
         YeniOzelAnahtar = p.OzelAnahtarDosyasi;
         SunucuEkleDiyaloguAcik = true;
@@ -155,8 +154,8 @@ public partial class SunucuRayViewModel : ViewModelBase
         // Düzenleme modu
         if (_duzenlenenKart is not null)
         {
-            // The card's own profile object is mutated in place, so the card sees the new values
-            // even before ProfilGuncel refreshes its display.
+            // The card's own profile object is mutated in place; the card is put back into its
+            // own slot below so that the rail redraws it with the new values.
             var profil = _duzenlenenKart.Profil;
             // An empty or whitespace name falls back to the host, so a card never shows a blank
             // title.
@@ -173,6 +172,7 @@ public partial class SunucuRayViewModel : ViewModelBase
             // open and edit mode is kept for another try.
             await _profileStore.KaydetAsync(profil).ConfigureAwait(true);
             _duzenlenenKart.ProfilGuncel();
+            Sunucular[Sunucular.IndexOf(_duzenlenenKart)] = _duzenlenenKart;
             _duzenlenenKart = null;
         }
         else

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using HizliFTP.App.Views;
 using HizliFTP.Core.Models;
 using HizliFTP.Core.Protocols;
 
@@ -35,8 +36,10 @@ public class AracTestleri
     [AvaloniaFact]
     public async Task Ana_parola_ayarlanir_kaldirilir_ve_hatalari_soyler()
     {
-        var vm = TestUygulamasi.AnaViewModel();
+        var dosya = Path.Combine(TestUygulamasi.GeciciKlasor(), "profiller.json");
+        var vm = await TestUygulamasi.BagliViewModelAsync(Protocol.Ftp, TestUygulamasi.AnaViewModel(dosya));
         var ayarlar = vm.Ayarlar;
+        Assert.False(ayarlar.AnaParolaSorAcik);
         ayarlar.AcCommand.Execute(null);
         ayarlar.AnaParolaAktif = true;
         await ayarlar.AnaParolaKaydetCommand.ExecuteAsync(null);
@@ -49,10 +52,48 @@ public class AracTestleri
         await ayarlar.AnaParolaKaydetCommand.ExecuteAsync(null);
         Assert.StartsWith("Ana parola ayarlandı.", ayarlar.DurumMesaji);
         Assert.Empty(ayarlar.AnaParola);
+
+        // Aynı veriyle sonraki açılış ana parolayı sorar; yanlışı reddeder, doğrusuyla kayıtlı parola açılır.
+        var sonraki = TestUygulamasi.AnaViewModel(dosya);
+        await TestUygulamasi.BekleAsync(() => sonraki.Ayarlar.AnaParolaSorAcik);
+        sonraki.Ayarlar.AnaParola = "iki";
+        await sonraki.Ayarlar.AnaParolaAcCommand.ExecuteAsync(null);
+        Assert.Equal("Ana parola yanlış.", sonraki.Ayarlar.DurumMesaji);
+        Assert.True(sonraki.Ayarlar.AnaParolaSorAcik);
+        sonraki.Ayarlar.AnaParola = "bir";
+        await sonraki.Ayarlar.AnaParolaAcCommand.ExecuteAsync(null);
+        Assert.False(sonraki.Ayarlar.AnaParolaSorAcik);
+        await TestUygulamasi.BekleAsync(() => sonraki.SunucuRay.Sunucular.Count == 1 && sonraki.SunucuRay.Sunucular[0].Profil.Sifre == Sunucu.Sifre);
+        await sonraki.SunucuRay.Sunucular[0].BaglanCommand.ExecuteAsync(null);
+        Assert.True(sonraki.SunucuRay.Sunucular[0].BagliMi, sonraki.SunucuRay.Sunucular[0].HataMesaji);
+
         ayarlar.AnaParolaAktif = false;
         await ayarlar.AnaParolaKaydetCommand.ExecuteAsync(null);
         Assert.StartsWith("Ana parola kaldırıldı.", ayarlar.DurumMesaji);
         Assert.False(ayarlar.PortableMod);
+    }
+
+    [AvaloniaFact]
+    public async Task Profiller_disa_aktarilir_ve_ice_aktarilanlar_rayda_hemen_gorunur()
+    {
+        SabitDosyaSecici.Yol = Path.Combine(TestUygulamasi.GeciciKlasor(), "profiller.hftp");
+        var kaynak = TestUygulamasi.AnaViewModel();
+        kaynak.SunucuRay.SunucuEkleDiyaloguAcCommand.Execute(null);
+        kaynak.SunucuRay.YeniHost = Sunucu.Host;
+        await kaynak.SunucuRay.SunucuKaydetCommand.ExecuteAsync(null);
+        new MainWindow { DataContext = kaynak };
+        (kaynak.Ayarlar.AnaParolaAktif, kaynak.Ayarlar.AnaParola) = (true, "aktarim");
+        await kaynak.Ayarlar.DisaAktarCommand.ExecuteAsync(null);
+        Assert.Equal("Profiller dışa aktarıldı: profiller.hftp", kaynak.Ayarlar.DurumMesaji);
+
+        var hedef = TestUygulamasi.AnaViewModel();
+        new MainWindow { DataContext = hedef };
+        await hedef.Ayarlar.IceAktarCommand.ExecuteAsync(null);
+        Assert.Equal("Hata: Dosya parolası yanlış.", hedef.Ayarlar.DurumMesaji);
+        (hedef.Ayarlar.AnaParolaAktif, hedef.Ayarlar.AnaParola) = (true, "aktarim");
+        await hedef.Ayarlar.IceAktarCommand.ExecuteAsync(null);
+        Assert.Equal("1 profil içe aktarıldı.", hedef.Ayarlar.DurumMesaji);
+        await TestUygulamasi.BekleAsync(() => hedef.SunucuRay.Sunucular.Count == 1);
     }
 
     [AvaloniaFact]

@@ -109,6 +109,22 @@ public class ServisTestleri
     }
 
     [Fact]
+    public void Veri_klasoru_config_klasoru_yokken_de_kullanici_verisindedir()
+    {
+        var ev = Environment.GetEnvironmentVariable("HOME");
+        var yeniEv = TestUygulamasi.GeciciKlasor();
+        Environment.SetEnvironmentVariable("HOME", yeniEv);
+        try
+        {
+            Assert.Equal(Path.Combine(yeniEv, ".config", "HizliFTP"), PortableModServisi.VeriDizini);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", ev);
+        }
+    }
+
+    [Fact]
     public void Sifreleme_yanlis_anahtarda_null_doner()
     {
         var sifreli = SifrelemeServisi.Sifrele("parola", "anahtar");

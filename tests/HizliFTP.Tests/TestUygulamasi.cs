@@ -1,5 +1,8 @@
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
+using Avalonia.Platform.Storage;
+using System.Reflection;
 using HizliFTP.App.ViewModels;
 using HizliFTP.Core.Models;
 using HizliFTP.Core.Services;
@@ -13,7 +16,8 @@ namespace HizliFTP.Tests;
 public static class TestUygulamasi
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HizliFTP.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<HizliFTP.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .With(SabitDosyaSecici.Fabrika());
 
     public static string GeciciKlasor()
     {
@@ -22,9 +26,9 @@ public static class TestUygulamasi
         return yol;
     }
 
-    /// <summary>Ayrı bir profil dosyasıyla çalışan ana ViewModel.</summary>
-    public static MainWindowViewModel AnaViewModel() =>
-        new(new LocalizationService(), new SifreliProfileStore(dosyaYolu: Path.Combine(GeciciKlasor(), "profiller.json")));
+    /// <summary>Ayrı (ya da verilen) bir profil dosyasıyla çalışan ana ViewModel.</summary>
+    public static MainWindowViewModel AnaViewModel(string? dosya = null) =>
+        new(new LocalizationService(), new SifreliProfileStore(dosyaYolu: dosya ?? Path.Combine(GeciciKlasor(), "profiller.json")));
 
     /// <summary>
     /// Sunucu rayından bir profil ekleyip kartı bağlar; uzak panel ev dizininde yeni ve boş bir klasörde açılır.
@@ -60,4 +64,26 @@ public static class TestUygulamasi
             await Task.Delay(50);
         Assert.True(kosul(), "Beklenen durum oluşmadı.");
     }
+}
+
+/// <summary>
+/// Başsız pencerelerde işletim sisteminin dosya seçicisinin yerine geçer: açma ve kaydetme seçimi
+/// <see cref="Yol"/> döndürür. Avalonia'nın depolama arayüzleri kullanıcı koduna kapalı olduğundan
+/// DispatchProxy ile üretilir.
+/// </summary>
+public class SabitDosyaSecici : DispatchProxy
+{
+    public static string Yol { get; set; } = string.Empty;
+
+    public static IStorageProviderFactory Fabrika() => Create<IStorageProviderFactory, SabitDosyaSecici>();
+
+    protected override object? Invoke(MethodInfo? yontem, object?[]? argumanlar) => yontem!.Name switch
+    {
+        nameof(IStorageProviderFactory.CreateProvider) => Create<IStorageProvider, SabitDosyaSecici>(),
+        nameof(IStorageProvider.OpenFilePickerAsync) =>
+            Task.FromResult<IReadOnlyList<IStorageFile>>([Create<IStorageFile, SabitDosyaSecici>()]),
+        nameof(IStorageProvider.SaveFilePickerAsync) => Task.FromResult<IStorageFile?>(Create<IStorageFile, SabitDosyaSecici>()),
+        "get_Path" => new Uri(Yol),
+        _ => throw new NotSupportedException(yontem.Name),
+    };
 }

@@ -1,6 +1,8 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using HizliFTP.App.ViewModels;
 using HizliFTP.App.Views;
@@ -65,6 +67,8 @@ public class UygulamaTestleri
         var dosya = Path.Combine(TestUygulamasi.GeciciKlasor(), "profiller.json");
         var vm = new MainWindowViewModel(new LocalizationService(), new SifreliProfileStore(dosyaYolu: dosya));
         var ray = vm.SunucuRay;
+        var pencere = new MainWindow { DataContext = vm };
+        pencere.Show();
 
         ray.SunucuEkleDiyaloguAcCommand.Execute(null);
         ray.YeniProtokolSecim = "SFTP";
@@ -75,19 +79,24 @@ public class UygulamaTestleri
         Assert.True(ray.SunucuEkleDiyaloguAcik);
         Assert.Empty(ray.Sunucular);
 
-        (ray.YeniHost, ray.YeniSifre) = ("127.0.0.1", "gizli-parola");
+        (ray.YeniHost, ray.YeniPort, ray.YeniSifre) = ("127.0.0.1", 2990, "gizli-parola");
         await ray.SunucuKaydetCommand.ExecuteAsync(null);
         var kart = Assert.Single(ray.Sunucular);
-        Assert.Equal(("127.0.0.1", 990, "FTPS"), (kart.Profil.Ad, kart.Profil.Port, kart.ProtokolEtiketi));
+        Assert.Equal(("127.0.0.1", 2990, "FTPS"), (kart.Profil.Ad, kart.Profil.Port, kart.ProtokolEtiketi));
         Assert.DoesNotContain("gizli-parola", await File.ReadAllTextAsync(dosya));
 
         ray.SunucuDuzenleCommand.Execute(kart);
         Assert.Equal("Sunucu Düzenle", ray.DiyalogBaslik);
         ray.YeniAd = "Yerel";
         await ray.SunucuKaydetCommand.ExecuteAsync(null);
-        var yeniden = new MainWindowViewModel(new LocalizationService(), new SifreliProfileStore(dosyaYolu: dosya));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(pencere.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Yerel");
+        var yeniden = TestUygulamasi.AnaViewModel(dosya);
         await TestUygulamasi.BekleAsync(() => yeniden.SunucuRay.Sunucular.Count == 1);
         Assert.Equal(("Yerel", "gizli-parola"), (yeniden.SunucuRay.Sunucular[0].Profil.Ad, yeniden.SunucuRay.Sunucular[0].Profil.Sifre));
+        // Yeni açılışta panel FTP'den başlar; düzenleme kayıtlı portu protokol varsayılanına çevirmez.
+        yeniden.SunucuRay.SunucuDuzenleCommand.Execute(yeniden.SunucuRay.Sunucular[0]);
+        Assert.Equal(2990, yeniden.SunucuRay.YeniPort);
 
         ray.SunucuSilOnayIsteCommand.Execute(kart);
         ray.SilOnayIptalCommand.Execute(null);
@@ -96,6 +105,7 @@ public class UygulamaTestleri
         await ray.SilOnaylaCommand.ExecuteAsync(null);
         Assert.Empty(ray.Sunucular);
         Assert.False(ray.SilOnayDiyaloguAcik);
+        pencere.Close();
     }
 
     [AvaloniaTheory]

@@ -10,7 +10,9 @@ public static class PortableModServisi
 
     public static string VeriDizini => PortableMod
         ? Path.Combine(AppContext.BaseDirectory, "Veri")
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HizliFTP");
+        // Create: klasör henüz yoksa (ör. ~/.config) boş dize yerine oluşturulup yolu döner.
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+            Environment.SpecialFolderOption.Create), "HizliFTP");
 
     public static string DosyaYolu(string ad) => Path.Combine(VeriDizini, ad);
 }

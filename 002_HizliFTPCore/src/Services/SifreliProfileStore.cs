@@ -49,22 +49,28 @@ public class SifreliProfileStore : IProfileStore
     }
 
     public async Task<IReadOnlyList<ServerProfile>> TumunuGetirAsync()
-    {
-        if (!File.Exists(_dosyaYolu))
-            return Array.Empty<ServerProfile>();
+        => (await DepoModelleriAsync()).Select(DepodanProfil).ToList();
 
-        try
-        {
-            var jsonMetin = await File.ReadAllTextAsync(_dosyaYolu, Encoding.UTF8);
-            var depolanmisProfiller = JsonSerializer.Deserialize<List<ProfilDepoModeli>>(jsonMetin, _jsonAyarlari)
-                                      ?? new List<ProfilDepoModeli>();
-            return depolanmisProfiller.Select(DepodanProfil).ToList();
-        }
-        catch
-        {
-            // Dosya bozulmuşsa boş dön
-            return Array.Empty<ServerProfile>();
-        }
+    /// <summary>
+    /// Kayıtlı şifreli parolalardan biri mevcut anahtarla açılmıyorsa true: ana parola verilmelidir.
+    /// </summary>
+    public async Task<bool> AnaParolaGerekliMiAsync()
+        => (await DepoModelleriAsync()).Any(m =>
+            SifrelemeServisi.SifreliMi(m.SifreliSifre) && SifrelemeServisi.Coz(m.SifreliSifre!, _anaParola) is null);
+
+    /// <summary>
+    /// Ana parolayı hiçbir şeyi yeniden şifrelemeden kullanmaya başlar; kayıtlı parolalar
+    /// onunla açılmıyorsa false döner ve eski anahtar kalır.
+    /// </summary>
+    public async Task<bool> AnaParolaVerAsync(string anaParola)
+    {
+        var onceki = _anaParola;
+        _anaParola = anaParola;
+        if (!await AnaParolaGerekliMiAsync())
+            return true;
+
+        _anaParola = onceki;
+        return false;
     }
 
     public async Task<ServerProfile?> GetirAsync(Guid id)
@@ -152,6 +158,24 @@ public class SifreliProfileStore : IProfileStore
     }
 
     // --- YARDIMCI METOTLAR ---
+
+    private async Task<List<ProfilDepoModeli>> DepoModelleriAsync()
+    {
+        if (!File.Exists(_dosyaYolu))
+            return new List<ProfilDepoModeli>();
+
+        try
+        {
+            var jsonMetin = await File.ReadAllTextAsync(_dosyaYolu, Encoding.UTF8);
+            return JsonSerializer.Deserialize<List<ProfilDepoModeli>>(jsonMetin, _jsonAyarlari)
+                   ?? new List<ProfilDepoModeli>();
+        }
+        catch
+        {
+            // Dosya bozulmuşsa boş dön
+            return new List<ProfilDepoModeli>();
+        }
+    }
 
     private async Task TumunuKaydetAsync(IEnumerable<ServerProfile> profiller)
     {
