@@ -54,9 +54,7 @@ public class SifreliProfileStore : IProfileStore
     /// <summary>
     /// Kayıtlı şifreli parolalardan biri mevcut anahtarla açılmıyorsa true: ana parola verilmelidir.
     /// </summary>
-    public async Task<bool> AnaParolaGerekliMiAsync()
-        => (await DepoModelleriAsync()).Any(m =>
-            SifrelemeServisi.SifreliMi(m.SifreliSifre) && SifrelemeServisi.Coz(m.SifreliSifre!, _anaParola) is null);
+    public Task<bool> AnaParolaGerekliMiAsync() => AcilmayanParolaVarMiAsync(_anaParola);
 
     /// <summary>
     /// Ana parolayı hiçbir şeyi yeniden şifrelemeden kullanmaya başlar; kayıtlı parolalar
@@ -64,13 +62,11 @@ public class SifreliProfileStore : IProfileStore
     /// </summary>
     public async Task<bool> AnaParolaVerAsync(string anaParola)
     {
-        var onceki = _anaParola;
-        _anaParola = anaParola;
-        if (!await AnaParolaGerekliMiAsync())
-            return true;
+        if (await AcilmayanParolaVarMiAsync(anaParola))
+            return false;
 
-        _anaParola = onceki;
-        return false;
+        _anaParola = anaParola;
+        return true;
     }
 
     public async Task<ServerProfile?> GetirAsync(Guid id)
@@ -176,6 +172,10 @@ public class SifreliProfileStore : IProfileStore
             return new List<ProfilDepoModeli>();
         }
     }
+
+    private async Task<bool> AcilmayanParolaVarMiAsync(string? anahtar)
+        => (await DepoModelleriAsync()).Any(m =>
+            SifrelemeServisi.SifreliMi(m.SifreliSifre) && SifrelemeServisi.Coz(m.SifreliSifre!, anahtar) is null);
 
     private async Task TumunuKaydetAsync(IEnumerable<ServerProfile> profiller)
     {
