@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Testler ve denemeler için yerel sunucular (root olarak; iki kez çalıştırmak güvenli):
-# iki vsftpd FTP (FXP için), bir vsftpd FTPS (explicit, kendinden imzalı) ve SFTP için sshd, yalnız 127.0.0.1'de.
+# iki vsftpd FTP (FXP için), bir vsftpd FTPS (explicit, kendinden imzalı; sertifikası sistemin güvendiği
+# sertifikalara eklenir) ve SFTP için sshd, yalnız 127.0.0.1'de.
 set -euo pipefail
 
 HOST=127.0.0.1
@@ -12,17 +13,22 @@ FTPS_PORT="${HFTP_FTPS_PORT:-2990}"
 SFTP_PORT="${HFTP_SFTP_PORT:-2222}"
 DIZIN="${HFTP_SUNUCU_DIZINI:-/etc/hizliftp-test}"
 
-if ! command -v vsftpd >/dev/null || [ ! -x /usr/sbin/sshd ] || ! command -v openssl >/dev/null; then
+if ! command -v vsftpd >/dev/null || [ ! -x /usr/sbin/sshd ] || ! command -v openssl >/dev/null \
+  || ! command -v update-ca-certificates >/dev/null; then
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq vsftpd openssh-server openssl >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq vsftpd openssh-server openssl ca-certificates >/dev/null
 fi
 
 id "$KULLANICI" >/dev/null 2>&1 || useradd -m -s /bin/bash "$KULLANICI"
 echo "$KULLANICI:$SIFRE" | chpasswd
 
 mkdir -p "$DIZIN" /var/run/vsftpd/empty /run/sshd
-[ -f "$DIZIN/sertifika.pem" ] || openssl req -x509 -nodes -newkey rsa:2048 -days 3650 -subj "/CN=$HOST" \
+# İstemci sertifikayı doğrular: sunucu adı (IP) sertifikada yazılı olmalı ve sertifika sistemce güvenilmeli.
+openssl x509 -in "$DIZIN/sertifika.pem" -noout -ext subjectAltName 2>/dev/null | grep -q "IP Address:$HOST" \
+  || openssl req -x509 -nodes -newkey rsa:2048 -days 3650 -subj "/CN=$HOST" -addext "subjectAltName=IP:$HOST" \
   -keyout "$DIZIN/anahtar.pem" -out "$DIZIN/sertifika.pem" 2>/dev/null
+install -m 644 "$DIZIN/sertifika.pem" /usr/local/share/ca-certificates/hizliftp-test.crt
+update-ca-certificates >/dev/null 2>&1
 [ -f "$DIZIN/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N "" -f "$DIZIN/ssh_host_ed25519_key"
 [ -f "$DIZIN/istemci_ed25519" ] || ssh-keygen -q -t ed25519 -N "" -f "$DIZIN/istemci_ed25519"
 EV="$(getent passwd "$KULLANICI" | cut -d: -f6)"

@@ -111,7 +111,37 @@ public class ProtokolTestleri
 
         await p.IndirResumeAsync(uzak, Path.Combine(klasor, "yarim.bin"));
         Assert.Equal(tam, await File.ReadAllBytesAsync(Path.Combine(klasor, "yarim.bin")));
+
+        // İptal edilen aktarım bağlantı kopması sayılıp yeniden denenmez, iptal olarak döner.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            p.YukleAsync(Path.Combine(klasor, "tam.bin"), uzak, null, new CancellationToken(true)));
         await p.SilAsync(uzak, false);
+    }
+
+    [Fact]
+    public async Task Sunucu_kimligi_dogrulanmazsa_baglanmaz()
+    {
+        // Sertifika 127.0.0.1 için: başka bir adla bağlanınca doğrulanamaz.
+        var ftps = Sunucu.Profil(Protocol.Ftps);
+        ftps.Host = "localhost";
+        await Assert.ThrowsAnyAsync<Exception>(() => new FtpsProtocol().BaglanAsync(ftps));
+
+        // SFTP sunucu anahtarı ilk bağlantıda kaydedilir; kayıtlı anahtardan farklıysa bağlanılmaz.
+        var ev = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", TestUygulamasi.GeciciKlasor());
+        try
+        {
+            await using (await Sunucu.BaglanAsync(Protocol.Sftp)) { }
+            var kayit = await File.ReadAllTextAsync(Path.Combine(HizliFTP.Core.Services.PortableModServisi.VeriDizini, "bilinen_sunucular"));
+            Assert.StartsWith($"[{Sunucu.Host}]:{Sunucu.Port(Protocol.Sftp)} ", kayit);
+            await File.WriteAllTextAsync(Path.Combine(HizliFTP.Core.Services.PortableModServisi.VeriDizini, "bilinen_sunucular"),
+                $"[{Sunucu.Host}]:{Sunucu.Port(Protocol.Sftp)} ssh-ed25519 baskaAnahtar\n");
+            await Assert.ThrowsAnyAsync<Exception>(() => Sunucu.BaglanAsync(Protocol.Sftp));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", ev);
+        }
     }
 
     [Fact]

@@ -51,6 +51,12 @@ public class ServisTestleri
         Assert.DoesNotContain(Sunucu.Sifre, await File.ReadAllTextAsync(dosya));
         Assert.Equal(Protocol.Sftp, (await depo.GetirAsync(profil.Id))!.Protokol);
 
+        // Ana parolasız anahtar kullanıcının veri klasöründedir: dosya başka bir veri klasörüyle açılmaz.
+        var ev = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", TestUygulamasi.GeciciKlasor());
+        try { Assert.Equal(string.Empty, (await new SifreliProfileStore(dosyaYolu: dosya).GetirAsync(profil.Id))!.Sifre); }
+        finally { Environment.SetEnvironmentVariable("HOME", ev); }
+
         await depo.SilAsync(profil.Id);
         Assert.Empty(await depo.TumunuGetirAsync());
     }
@@ -59,7 +65,8 @@ public class ServisTestleri
     public async Task Disa_ve_ice_aktarma_aktarim_parolasini_ister()
     {
         var klasor = TestUygulamasi.GeciciKlasor();
-        var kaynak = new SifreliProfileStore(dosyaYolu: Path.Combine(klasor, "a.json"));
+        // Kaynağın ana parolası hedefte yoktur; parolalar yalnız aktarım parolasıyla açılmalı.
+        var kaynak = new SifreliProfileStore(dosyaYolu: Path.Combine(klasor, "a.json"), "kaynak-ana");
         await kaynak.KaydetAsync(Sunucu.Profil(Protocol.Ftp));
         var hftp = Path.Combine(klasor, "profiller.hftp");
         await kaynak.DisaAktarAsync(hftp, "aktarim");

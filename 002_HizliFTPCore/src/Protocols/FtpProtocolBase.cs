@@ -37,8 +37,9 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
             Config =
             {
                 EncryptionMode                 = SifrelemeModu,
-                // TLS sertifika doğrulaması: tüm sunucular için atla (self-signed destekle)
-                ValidateAnyCertificate         = true,
+                // TLS sertifikası doğrulanır: sistemin güvendiği bir zincir ve sunucu adıyla eşleşme gerekir
+                // (kendinden imzalı sertifika sistemin sertifika deposuna eklenerek kullanılır)
+                ValidateAnyCertificate         = false,
                 DataConnectionType             = profil.PasifMod
                                                     ? FtpDataConnectionType.PASVEX
                                                     : FtpDataConnectionType.AutoActive,
@@ -75,7 +76,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
         {
             liste = await _istemci!.GetListing(uzakDizin, iptal);
         }
-        catch (Exception)
+        catch (Exception ex) when (BaglantiHatasiMi(ex))
         {
             await YenidenBaglanAsync(iptal);
             liste = await _istemci!.GetListing(uzakDizin, iptal);
@@ -120,7 +121,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                 progress: ftpRapor,
                 token: iptal);
         }
-        catch (Exception)
+        catch (Exception ex) when (BaglantiHatasiMi(ex))
         {
             await YenidenBaglanAsync(iptal);
             await _istemci!.UploadFile(yerelDosya, uzakHedef,
@@ -152,7 +153,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                 progress:    ftpRapor,
                 token:       iptal);
         }
-        catch (Exception)
+        catch (Exception ex) when (BaglantiHatasiMi(ex))
         {
             await YenidenBaglanAsync(iptal);
             await _istemci!.DownloadFile(yerelHedef, uzakKaynak,
@@ -173,7 +174,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
             else
                 await _istemci!.DeleteFile(uzakYol, iptal);
         }
-        catch (Exception)
+        catch (Exception ex) when (BaglantiHatasiMi(ex))
         {
             await YenidenBaglanAsync(iptal);
             if (klasorMu)
@@ -274,7 +275,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                 progress: ftpRapor,
                 token: iptal);
         }
-        catch (Exception)
+        catch (Exception ex) when (BaglantiHatasiMi(ex))
         {
             await YenidenBaglanAsync(iptal);
             await _istemci!.UploadFile(yerelDosya, uzakHedef,
@@ -309,7 +310,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                 progress: ftpRapor,
                 token: iptal);
         }
-        catch (Exception)
+        catch (Exception ex) when (BaglantiHatasiMi(ex))
         {
             await YenidenBaglanAsync(iptal);
             await _istemci!.DownloadFile(yerelHedef, uzakKaynak,
@@ -552,6 +553,8 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
             if (oge.Type == FtpObjectType.File)
             {
                 var yerelDosya = Path.Combine(yerelHedef, oge.Name);
+                // "../x" ya da kök yol gibi adlar hedef klasörün dışına yazamaz
+                if (!SftpProtocol.KlasorIcindeMi(yerelHedef, yerelDosya)) continue;
                 var uzakVarmi  = System.IO.File.Exists(yerelDosya);
 
                 if (durum.GuncelKarar != CakismaKarari.HepsiniYaz && uzakVarmi)
@@ -607,6 +610,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
             else if (oge.Type == FtpObjectType.Directory)
             {
                 var altYerel = Path.Combine(yerelHedef, oge.Name);
+                if (!SftpProtocol.KlasorIcindeMi(yerelHedef, altYerel)) continue;
                 await IndirKlasorRekursifAsync(
                     oge.FullName, altYerel, durum, cakismaSorCallback, ilerleme, iptal);
             }
@@ -622,6 +626,13 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
             throw new InvalidOperationException(
                 "FTP bağlantısı yok. Önce BaglanAsync() çağırın.");
     }
+
+    /// <summary>
+    /// Yeniden bağlanıp denemeye değer mi: iptal ve sunucunun reddettiği komut (doğrudan ya da
+    /// FluentFTP'nin sardığı iç hata olarak) bağlantı kopması sayılmaz, olduğu gibi iletilir.
+    /// </summary>
+    private static bool BaglantiHatasiMi(Exception ex) =>
+        ex is not OperationCanceledException && (ex as FtpCommandException ?? ex.InnerException as FtpCommandException) is null;
 
     /// <summary>Bağlantı koptuysa bir kez yeniden bağlanmaya çalışır.</summary>
     protected async Task YenidenBaglanAsync(CancellationToken iptal)

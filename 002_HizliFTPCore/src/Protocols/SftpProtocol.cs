@@ -1,4 +1,5 @@
 using HizliFTP.Core.Models;
+using HizliFTP.Core.Services;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 
@@ -24,6 +25,8 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
 
         var baglanti = YapılandırBaglanti(profil);
         _istemci = new SftpClient(baglanti);
+        _istemci.HostKeyReceived += (_, e) => e.CanTrust =
+            SunucuAnahtariTanidikMi($"[{baglanti.Host}]:{baglanti.Port}", e.HostKeyName + " " + e.FingerPrintSHA256);
 
         return Task.Run(() => _istemci.Connect(), iptal);
     }
@@ -191,7 +194,14 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
 
         await Task.Run(() =>
         {
-            akis.Seek(0, SeekOrigin.Begin);
+            // Uzaktaki yarım kopyanın sonuna yalnız eksik kısım eklenir.
+            if (akis.Position > 0)
+            {
+                using var uzak = _istemci!.Open(uzakHedef, FileMode.Append, FileAccess.Write);
+                akis.CopyTo(uzak);
+                ilerleme?.Report(100);
+                return;
+            }
             _istemci!.UploadFile(akis, uzakHedef, true, aktarildi =>
             {
                 if (ilerleme is not null && dosyaBoyutu > 0)
@@ -223,10 +233,20 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
         if (!string.IsNullOrEmpty(hedefDizin))
             Directory.CreateDirectory(hedefDizin);
 
-        await using var akis = File.Create(yerelHedef);
+        // Yerelde yarım kopya varsa uzak dosyanın o noktasından devam edilip sona eklenir.
+        var devam = yerelBoyut > 0 && yerelBoyut < dosyaBoyutu;
+        await using var akis = devam ? new FileStream(yerelHedef, FileMode.Append) : File.Create(yerelHedef);
 
         await Task.Run(() =>
         {
+            if (devam)
+            {
+                using var uzak = _istemci!.OpenRead(uzakKaynak);
+                uzak.Seek(yerelBoyut, SeekOrigin.Begin);
+                uzak.CopyTo(akis);
+                ilerleme?.Report(100);
+                return;
+            }
             _istemci!.DownloadFile(uzakKaynak, akis, aktarildi =>
             {
                 if (ilerleme is not null && dosyaBoyutu > 0)
@@ -476,7 +496,25 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
             new PasswordAuthenticationMethod(profil.KullaniciAdi, profil.Sifre));
     }
 
-    private static bool KlasorIcindeMi(string tabanKlasor, string yol)
+    /// <summary>
+    /// Sunucu anahtarını veri klasöründeki bilinen_sunucular dosyasıyla karşılaştırır: ilk bağlantıda
+    /// anahtar kaydedilir (OpenSSH'ın accept-new'i gibi), sonra yalnız aynı anahtar kabul edilir.
+    /// </summary>
+    private static bool SunucuAnahtariTanidikMi(string sunucu, string anahtar)
+    {
+        var dosya = PortableModServisi.DosyaYolu("bilinen_sunucular");
+        var kayitli = File.Exists(dosya)
+            ? File.ReadLines(dosya).FirstOrDefault(s => s.StartsWith(sunucu + " ", StringComparison.Ordinal))
+            : null;
+        if (kayitli is not null)
+            return kayitli == sunucu + " " + anahtar;
+
+        Directory.CreateDirectory(PortableModServisi.VeriDizini);
+        File.AppendAllLines(dosya, [sunucu + " " + anahtar]);
+        return true;
+    }
+
+    internal static bool KlasorIcindeMi(string tabanKlasor, string yol)
     {
         var taban = Path.GetFullPath(tabanKlasor);
         if (!taban.EndsWith(Path.DirectorySeparatorChar))

@@ -24,15 +24,15 @@ public sealed class SenkronizasyonServisi
             ? Directory.GetFiles(yerelKlasor, "*", SearchOption.TopDirectoryOnly)
             : Array.Empty<string>();
 
-        // If listing the remote folder fails, every local file is reported as local-only.
-        IReadOnlyList<Models.RemoteItem> uzakDosyalar = Array.Empty<Models.RemoteItem>();
-        try { uzakDosyalar = await protokol.ListeleAsync(uzakKlasor, iptal); }
-        catch { }
+        // A failed remote listing ends the comparison with its error, rather than reporting every
+        // local file as local-only.
+        IReadOnlyList<Models.RemoteItem> uzakDosyalar = await protokol.ListeleAsync(uzakKlasor, iptal);
 
-        // Names are matched case-insensitively; two remote files differing only by case make
-        // ToDictionary throw.
+        // Names are matched case-insensitively; of two remote files differing only by case, the
+        // first one listed is matched.
         var uzakMap = uzakDosyalar
             .Where(x => !x.KlasorMu)
+            .DistinctBy(x => x.Ad, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(x => x.Ad, x => x, StringComparer.OrdinalIgnoreCase);
 
         foreach (var yerel in yerelDosyalar)
@@ -122,6 +122,7 @@ public sealed class SenkronizasyonServisi
         // The list is materialized so its count can be reported and the input enumerated once.
         var liste = farklar.ToList();
         var tamamlanan = 0;
+        var hatalar = new List<Exception>();
 
         foreach (var f in liste)
         {
@@ -148,14 +149,16 @@ public sealed class SenkronizasyonServisi
                     }
                 }
             }
-            catch { /* Dosya bazlı hataları atla */ }
+            catch (Exception ex) { hatalar.Add(ex); /* Dosya bazlı hata: kalan dosyalar yine aktarılır */ }
 
-            // Failed files still count as completed, so the final report reaches the total even
-            // when transfers fail.
+            // Failed files still count as processed, so the final report reaches the total; the
+            // failures are then thrown together.
             tamamlanan++;
         }
 
         ilerleme?.Report((tamamlanan, liste.Count, string.Empty));
+        if (hatalar.Count > 0)
+            throw new AggregateException("Aktarılamayan dosyalar var.", hatalar);
     }
 
     public record SenkronFarki(

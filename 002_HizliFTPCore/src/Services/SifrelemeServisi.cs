@@ -5,7 +5,7 @@ namespace HizliFTP.Core.Services;
 
 /// <summary>
 /// AES-256-GCM tabanlı şifreleme/çözme servisi.
-/// Anahtar türetme: PBKDF2 + makine/kullanıcı tabanlı tuz.
+/// Anahtar türetme: PBKDF2; ana parola yoksa veri klasöründeki rastgele anahtar dosyası.
 /// Bağımlılık yok: yalnızca .NET kütüphaneleri.
 /// </summary>
 public static class SifrelemeServisi
@@ -22,8 +22,8 @@ public static class SifrelemeServisi
     /// </summary>
     private const int PbkdfIterasyon = 100_000;
 
-    // Mevcut makine + kullanıcı adından türetilen sabit tuz kaynağı.
-    // Taşınabilir kullanım için kullanıcı da anaParola verebilir.
+    // Eski sürümlerin ana parolasız değerleri bu makine + kullanıcı adından türetilen kaynakla
+    // şifrelenmişti; yalnız çözerken, rastgele anahtar açamazsa denenir.
     private static readonly string _makineTuzKaynak =
         $"{Environment.MachineName}|{Environment.UserName}|HizliFTP-v1";
 
@@ -33,8 +33,8 @@ public static class SifrelemeServisi
     /// </summary>
     /// <param name="duzMetin">Şifrelenecek düz metin.</param>
     /// <param name="anaParola">
-    /// İsteğe bağlı ek parola. Null/boş ise makine+kullanıcı tuz kaynağı kullanılır
-    /// (taşınabilir değildir, ama hiçbir şey saklamak gerekmez).
+    /// İsteğe bağlı ek parola. Null/boş ise veri klasöründe ilk kullanımda üretilen, yalnız
+    /// kullanıcının okuyabildiği rastgele anahtar dosyası kullanılır.
     /// </param>
     public static string Sifrele(string duzMetin, string? anaParola = null)
     {
@@ -99,7 +99,8 @@ public static class SifrelemeServisi
         }
         catch
         {
-            return null;
+            // Ana parolasız eski değerler makine + kullanıcı adından türetilen anahtarla yazılmıştı.
+            return string.IsNullOrEmpty(anaParola) ? Coz(sifreliBayt64, _makineTuzKaynak) : null;
         }
     }
 
@@ -121,12 +122,31 @@ public static class SifrelemeServisi
 
     private static byte[] AnahtarTuret(string? anaParola, byte[] tuz)
     {
-        var parola = string.IsNullOrEmpty(anaParola) ? _makineTuzKaynak : anaParola;
+        var parola = string.IsNullOrEmpty(anaParola) ? AnahtarDosyasi() : anaParola;
         return Rfc2898DeriveBytes.Pbkdf2(
             Encoding.UTF8.GetBytes(parola),
             tuz,
             PbkdfIterasyon,
             HashAlgorithmName.SHA256,
             AnahtatBoyutu);
+    }
+
+    /// <summary>
+    /// Ana parola yokken kullanılan gizli değer: veri klasöründeki anahtar dosyası, yoksa rastgele
+    /// üretilip yalnız kullanıcının okuyup yazabileceği izinlerle oluşturulur.
+    /// </summary>
+    private static string AnahtarDosyasi()
+    {
+        var dosya = PortableModServisi.DosyaYolu("anahtar");
+        if (!File.Exists(dosya))
+        {
+            Directory.CreateDirectory(PortableModServisi.VeriDizini);
+            var secenekler = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows())
+                secenekler.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using var akis = new FileStream(dosya, secenekler);
+            akis.Write(Encoding.UTF8.GetBytes(Convert.ToBase64String(RandomNumberGenerator.GetBytes(AnahtatBoyutu))));
+        }
+        return File.ReadAllText(dosya);
     }
 }

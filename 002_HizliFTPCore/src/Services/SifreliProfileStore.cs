@@ -18,6 +18,7 @@ public class SifreliProfileStore : IProfileStore
 {
     private readonly string _dosyaYolu;
     private string? _anaParola;
+    private readonly Task _migrasyon = Task.CompletedTask;
     private static readonly JsonSerializerOptions _jsonAyarlari = new()
     {
         WriteIndented = true,
@@ -28,9 +29,9 @@ public class SifreliProfileStore : IProfileStore
     {
         _anaParola = anaParola;
         _dosyaYolu = PortableModServisi.DosyaYolu("profiller.json");
-        // Fire-and-forget: the migration runs without being awaited, and any failure is swallowed
-        // inside it, so the constructor never throws because of it.
-        _ = MigrasyonYapAsync();
+        // The migration is not awaited here, and any failure is swallowed inside it, so the
+        // constructor never throws because of it; every read waits for it first.
+        _migrasyon = MigrasyonYapAsync();
     }
 
     public SifreliProfileStore(string dosyaYolu, string? anaParola = null)
@@ -99,9 +100,14 @@ public class SifreliProfileStore : IProfileStore
     public async Task DisaAktarAsync(string hedefDosya, string? aktarimParolasi = null)
     {
         var tumProfiller = await TumunuGetirAsync();
-        // Exported passwords are first encrypted under the master password, and then the whole
-        // JSON is encrypted again with the transfer password.
-        var jsonVeri = JsonSerializer.Serialize(tumProfiller.Select(ProfildenDepo).ToList(), _jsonAyarlari);
+        // Passwords go into the export as plain text, and the whole JSON is encrypted with the
+        // transfer password, so a store with another master password can still read them.
+        var jsonVeri = JsonSerializer.Serialize(tumProfiller.Select(p =>
+        {
+            var model = ProfildenDepo(p);
+            (model.SifreliSifre, model.DuzSifre) = (null, p.Sifre);
+            return model;
+        }).ToList(), _jsonAyarlari);
 
         var sifreliIcerik = SifrelemeServisi.Sifrele(jsonVeri, aktarimParolasi);
         var disaAktarimModeli = new DisaAktarimModeli
@@ -135,15 +141,13 @@ public class SifreliProfileStore : IProfileStore
         var eklenenSayisi = 0;
         foreach (var model in gelenModeller)
         {
-            // Each password is decrypted with this store's master password, so importing a file
-            // exported under a different master password gives blank passwords.
+            // Passwords arrive as plain text (DuzSifre); older exports carry them encrypted under the
+            // exporting store's master password, which this store's key may not open.
             var profil = DepodanProfil(model);
-            // Zaten mevcut olan profiller atlanır, yenilere yeni ID verilir
+            // Zaten mevcut olan profiller atlanır; yeniler dosyadaki Id'leriyle eklenir, böylece
+            // aynı dosya ikinci kez içe aktarılınca profiller yinelenmez.
             if (!mevcutIdler.Contains(profil.Id))
             {
-                // Newly added profiles get a fresh Id, so importing the same file twice adds the
-                // profiles twice.
-                profil.Id = Guid.NewGuid();
                 mevcutProfiller.Add(profil);
                 eklenenSayisi++;
             }
@@ -157,6 +161,7 @@ public class SifreliProfileStore : IProfileStore
 
     private async Task<List<ProfilDepoModeli>> DepoModelleriAsync()
     {
+        await _migrasyon;
         if (!File.Exists(_dosyaYolu))
             return new List<ProfilDepoModeli>();
 
