@@ -44,9 +44,10 @@ public partial class CakismaDiyaloguViewModel : ViewModelBase
     private void KapatVeDondur(CakismaKarari karar)
     {
         Acik = false;
-        // Acik is cleared before the awaiting caller resumes, so a follow-up SorAsync can reopen
-        // the dialog.
-        _tcs?.SetResult(karar);
+        // Acik and _tcs are cleared before the awaiting caller resumes: it may resume inside
+        // SetResult and ask the next question with SorAsync, which then keeps its own source.
+        var tcs = _tcs;
         _tcs = null;
+        tcs?.SetResult(karar);
     }
 }

@@ -138,16 +138,18 @@ public partial class FilePaneViewModel : ViewModelBase
         Hata = string.Empty;
         try
         {
-            Ogeler.Clear();
-            MevcutDizin = dizin;
-            YolMetni = dizin;
-            BreadcrumbGuncelle(dizin);
-
             IReadOnlyList<DosyaOgesiViewModel> liste;
             if (YerelMi)
                 liste = YerelDizinListele(dizin);
             else
                 liste = await UzakDizinListeleAsync(dizin);
+
+            // The pane changes only after the listing succeeded, so a failed path leaves the
+            // current folder, its list and breadcrumbs as they were.
+            Ogeler.Clear();
+            MevcutDizin = dizin;
+            YolMetni = dizin;
+            BreadcrumbGuncelle(dizin);
 
             // Üst klasör ("..") öğesi yalnız kök dizinde değilken eklenir.
             bool kokMu = YerelMi ? new DirectoryInfo(dizin).Parent == null : (dizin.TrimEnd('/') == "" || dizin == "/");
@@ -165,9 +167,7 @@ public partial class FilePaneViewModel : ViewModelBase
         catch (Exception ex)
         {
             Hata = ex.Message;
-            // On failure the address bar is put back to MevcutDizin, but MevcutDizin was already
-            // set to the failed path above, so the bar keeps showing the path that could not be
-            // listed.
+            // The address bar is put back to MevcutDizin, the last folder that listed.
             YolMetni = MevcutDizin;
         }
         finally
@@ -292,11 +292,17 @@ public partial class FilePaneViewModel : ViewModelBase
             else
             {
                 // The page is written to a temp file because YukleAsync takes a local source path;
-                // the temp file is deleted only after a successful upload.
+                // the temp file is deleted whether or not the upload succeeds.
                 var gecici = Path.GetTempFileName();
-                await File.WriteAllTextAsync(gecici, "<!DOCTYPE html><html><body><h1>Bakım modunda, lütfen bekleyin...</h1></body></html>");
-                await _protokol.YukleAsync(gecici, appOfflineYolu, null);
-                File.Delete(gecici);
+                try
+                {
+                    await File.WriteAllTextAsync(gecici, "<!DOCTYPE html><html><body><h1>Bakım modunda, lütfen bekleyin...</h1></body></html>");
+                    await _protokol.YukleAsync(gecici, appOfflineYolu, null);
+                }
+                finally
+                {
+                    File.Delete(gecici);
+                }
             }
             await DizineGitAsync(MevcutDizin);
         }

@@ -77,7 +77,14 @@ public partial class KlasorAgaciOgesiViewModel : ViewModelBase
                         Avalonia.Threading.Dispatcher.UIThread.Invoke(() => AltOgeler.Add(alt));
                     }
                 }
-                catch { }
+                catch
+                {
+                    // Okunamayan klasör: yer tutucu geri konur ve düğüm genişletilmiş sayılmaz,
+                    // yeniden açılınca tekrar denenir; hata çağırana iletilir.
+                    Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
+                        AltOgeler.Add(new KlasorAgaciOgesiViewModel("...", "", AgacDugumTuru.YukleniuorYer, "📁")));
+                    throw;
+                }
             });
             Genisletildi = true;
         }

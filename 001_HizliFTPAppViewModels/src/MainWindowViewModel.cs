@@ -254,7 +254,10 @@ public partial class MainWindowViewModel : ViewModelBase
 
 	public async Task DirektTransferYukleAsync(string yerelDosya, string uzakHedef, string ad, bool klasorMu = false)
 	{
-		if (_aktifProtokol is null)
+		// The protocol is taken once: a server connected while the clash dialog is open must not
+		// receive this file.
+		var protokol = _aktifProtokol;
+		if (protokol is null)
 		{
 			Log.Ekle("Direkt yükleme: Bağlı değil.");
 			return;
@@ -265,7 +268,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		{
 			if (klasorMu)
 			{
-				await _aktifProtokol.YukleKlasorAsync(
+				await protokol.YukleKlasorAsync(
 					yerelDosya, uzakHedef,
 					cakismaKarari: CakismaKarari.SorSorulmadi,
 					cakismaSorCallback: async (dosyaAdi, kl) =>
@@ -278,7 +281,7 @@ public partial class MainWindowViewModel : ViewModelBase
 				bool hedefVarMi = false;
 				// A failed existence check counts as "not present", so the upload goes ahead
 				// without asking rather than being blocked.
-				try { hedefVarMi = await _aktifProtokol.UzaktaVarMiAsync(uzakHedef); } catch { }
+				try { hedefVarMi = await protokol.UzaktaVarMiAsync(uzakHedef); } catch { }
 				if (hedefVarMi)
 				{
 					var karar = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
@@ -291,7 +294,7 @@ public partial class MainWindowViewModel : ViewModelBase
 						return;
 					}
 				}
-				await _aktifProtokol.YukleAsync(yerelDosya, uzakHedef);
+				await protokol.YukleAsync(yerelDosya, uzakHedef);
 			}
 
 			Log.Ekle("Tamamlandı: " + ad);
@@ -306,7 +309,8 @@ public partial class MainWindowViewModel : ViewModelBase
 
 	public async Task DirektTransferIndirAsync(string uzakDosya, string yerelHedef, string ad, bool klasorMu = false)
 	{
-		if (_aktifProtokol is null)
+		var protokol = _aktifProtokol;
+		if (protokol is null)
 		{
 			Log.Ekle("Direkt indirme: Bağlı değil.");
 			return;
@@ -317,7 +321,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		{
 			if (klasorMu)
 			{
-				await _aktifProtokol.IndirKlasorAsync(
+				await protokol.IndirKlasorAsync(
 					uzakDosya, yerelHedef,
 					cakismaKarari: CakismaKarari.SorSorulmadi,
 					cakismaSorCallback: async (dosyaAdi, kl) =>
@@ -338,7 +342,7 @@ public partial class MainWindowViewModel : ViewModelBase
 						return;
 					}
 				}
-				await _aktifProtokol.IndirAsync(uzakDosya, yerelHedef);
+				await protokol.IndirAsync(uzakDosya, yerelHedef);
 			}
 
 			Log.Ekle("Tamamlandı: " + ad);
@@ -548,8 +552,9 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 
 		// An empty remote directory falls back to "/". A trailing slash is trimmed so the joined
-		// path gets exactly one, for example "/pub/" + "a.txt" becomes "/pub/a.txt".
-		var hedefDizin = string.IsNullOrWhiteSpace(UzakPane.MevcutDizin) ? "/" : UzakPane.MevcutDizin.TrimEnd('/');
+		// path gets exactly one, for example "/pub/" + "a.txt" becomes "/pub/a.txt" and "/" +
+		// "a.txt" becomes "/a.txt".
+		var hedefDizin = (string.IsNullOrWhiteSpace(UzakPane.MevcutDizin) ? "/" : UzakPane.MevcutDizin).TrimEnd('/');
 		var liste = yerelYollar.ToList();
 
 		Log.Ekle($"Sürükle-Bırak: {liste.Count} öğe → {hedefDizin}");

@@ -95,12 +95,13 @@ public partial class SunucuKartViewModel : ViewModelBase
     private async Task BaglantiKesAsync()
     {
         if (!BagliMi || _protokol == null) return;
-        // Errors while disconnecting are swallowed; the card is always marked disconnected and
-        // listeners are notified regardless.
-        try { await _protokol.BaglantiKesAsync(); await _protokol.DisposeAsync(); }
+        // Errors while disconnecting are swallowed; the protocol is always disposed, the card is
+        // marked disconnected and listeners are notified regardless.
+        try { await _protokol.BaglantiKesAsync(); }
         catch { /* sessiz */ }
         finally
         {
+            await _protokol.DisposeAsync();
             _protokol = null;
             BagliMi = false;
             BaglantiKesildi?.Invoke(this, this);

@@ -1,6 +1,7 @@
 using Avalonia.Headless.XUnit;
 using HizliFTP.App.ViewModels;
 using HizliFTP.Core.Models;
+using HizliFTP.Core.Protocols;
 
 namespace HizliFTP.Tests;
 
@@ -86,6 +87,15 @@ public class TransferTestleri
         await TestUygulamasi.BekleAsync(() => vm.CakismaDiyalogu.Acik);
         vm.CakismaDiyalogu.UzerineYazCommand.Execute(null);
         await TestUygulamasi.BekleAsync(() => vm.UzakPane.Ogeler.Any(o => o.Ad == "a.txt" && o.Boyut == 9));
+
+        // Cevap verilir verilmez aynı iş parçacığında sorulan sonraki soru da cevabını alır.
+        Task<CakismaKarari>? sonraki = null;
+        _ = vm.CakismaDiyalogu.SorAsync("c.txt", false).ContinueWith(
+            _ => sonraki = vm.CakismaDiyalogu.SorAsync("d.txt", false), TaskContinuationOptions.ExecuteSynchronously);
+        vm.CakismaDiyalogu.AtlaCommand.Execute(null);
+        vm.CakismaDiyalogu.UzerineYazCommand.Execute(null);
+        Assert.Equal(TaskStatus.RanToCompletion, sonraki!.Status);
+        Assert.Equal(CakismaKarari.UzerineYaz, sonraki.Result);
     }
 
     [AvaloniaFact]

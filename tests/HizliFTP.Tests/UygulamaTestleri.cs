@@ -163,6 +163,8 @@ public class UygulamaTestleri
 
         await pane.DizineGitAsync(kok + "-yok");
         Assert.Contains("bulunamadı", pane.Hata);
+        // Açılamayan yol paneli değiştirmez: yol çubuğu ve liste son açılan klasörde kalır.
+        Assert.Equal((kok, kok, "alt"), (pane.MevcutDizin, pane.YolMetni, pane.Ogeler[^1].Ad));
         await pane.GecmisTenGitCommand.ExecuteAsync(kok);
         Assert.Empty(pane.Hata);
 
