@@ -106,6 +106,9 @@ public partial class SenkronizasyonViewModel : ViewModelBase
         var progress = new Progress<(int Tamamlanan, int Toplam, string Dosya)>(p =>
             Dispatcher.UIThread.Invoke(() =>
             {
+                // Progress<T> posts its reports, so the last one can arrive after the run ended;
+                // it must not overwrite the final status or error.
+                if (!SenkronizeEdiliyor) return;
                 // Percentage of finished files, truncated toward zero: 2 of 3 gives 66. A zero
                 // total yields 0 rather than dividing by zero.
                 IlerlemeYuzdesi = p.Toplam > 0 ? (int)(p.Tamamlanan * 100.0 / p.Toplam) : 0;

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using HizliFTP.App.Views;
 using HizliFTP.Core.Models;
 using HizliFTP.Core.Protocols;
@@ -119,7 +120,8 @@ public class AracTestleri
 
         senk.TumunuSecCommand.Execute(null);
         await senk.SenkronizeEtCommand.ExecuteAsync("uzaga");
-        Assert.Equal(100, senk.IlerlemeYuzdesi);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((100, "Senkronizasyon tamamlandı (2 dosya)."), (senk.IlerlemeYuzdesi, senk.Durum));
         await senk.SenkronizeEtCommand.ExecuteAsync("yerele");
         Assert.Equal("u", await File.ReadAllTextAsync(Path.Combine(yerel, "uzak.txt")));
         await senk.KarsilastirCommand.ExecuteAsync(null);
