@@ -132,10 +132,10 @@ public class ProtokolTestleri
         try
         {
             await using (await Sunucu.BaglanAsync(Protocol.Sftp)) { }
-            var kayit = await File.ReadAllTextAsync(Path.Combine(HizliFTP.Core.Services.PortableModServisi.VeriDizini, "bilinen_sunucular"));
-            Assert.StartsWith($"[{Sunucu.Host}]:{Sunucu.Port(Protocol.Sftp)} ", kayit);
-            await File.WriteAllTextAsync(Path.Combine(HizliFTP.Core.Services.PortableModServisi.VeriDizini, "bilinen_sunucular"),
-                $"[{Sunucu.Host}]:{Sunucu.Port(Protocol.Sftp)} ssh-ed25519 baskaAnahtar\n");
+            var dosya = HizliFTP.Core.Services.PortableModServisi.DosyaYolu("bilinen_sunucular");
+            var sunucu = $"[{Sunucu.Host}]:{Sunucu.Port(Protocol.Sftp)} ";
+            Assert.StartsWith(sunucu, await File.ReadAllTextAsync(dosya));
+            await File.WriteAllTextAsync(dosya, sunucu + "ssh-ed25519 baskaAnahtar\n");
             await Assert.ThrowsAnyAsync<Exception>(() => Sunucu.BaglanAsync(Protocol.Sftp));
         }
         finally
