@@ -34,7 +34,7 @@ public class DosyaOgesiViewModel : ViewModelBase
     /// <summary>
     /// Folders never show a size, whatever Boyut holds.
     /// </summary>
-    public string BoyutMetni => KlasorMu ? "<KLASÖR>" : BoyutBiçimle(Boyut);
+    public string BoyutMetni => KlasorMu ? "<KLASÖR>" : BoyutBicimle(Boyut);
 
     /// <summary>
     /// Shown in local time; a value with Unspecified kind is treated as UTC by ToLocalTime.
@@ -108,7 +108,7 @@ public class DosyaOgesiViewModel : ViewModelBase
         };
     }
 
-    private static string BoyutBiçimle(long bayt)
+    private static string BoyutBicimle(long bayt)
     {
         // Negative sizes, such as the -1 default for local items, show as "-". Example: 1536 gives
         // "1.5 KB", 5368709120 gives "5.00 GB"; decimal separator follows the current culture.

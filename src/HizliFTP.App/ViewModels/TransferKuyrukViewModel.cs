@@ -73,7 +73,7 @@ public partial class TransferKuyrukViewModel : ViewModelBase
         await onceki;
         var ad = Path.GetFileName(islem.KaynakYol.TrimEnd('/', '\\'));
         islem.Durum = TransferStatus.Devam;
-        islem.BaslamZamani = DateTime.Now;
+        islem.BaslamaZamani = DateTime.Now;
         Yenile(islem);
         try
         {

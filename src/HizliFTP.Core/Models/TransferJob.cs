@@ -44,6 +44,6 @@ public class TransferJob
     /// </summary>
     public TransferStatus Durum { get; set; }
     public string? HataMesaji { get; set; }
-    public DateTime? BaslamZamani { get; set; }
+    public DateTime? BaslamaZamani { get; set; }
     public DateTime? BitisZamani { get; set; }
 }

@@ -495,8 +495,8 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
         {
             iptal.ThrowIfCancellationRequested();
 
-            var klasörAdi   = Path.GetFileName(altKlasor);
-            var uzakAltHedef = uzakHedef.TrimEnd('/') + "/" + klasörAdi;
+            var klasorAdi    = Path.GetFileName(altKlasor);
+            var uzakAltHedef = uzakHedef.TrimEnd('/') + "/" + klasorAdi;
 
             await YukleKlasorRekursifAsync(
                 altKlasor, uzakAltHedef, durum, cakismaSorCallback, ilerleme, iptal);
@@ -555,9 +555,9 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                 var yerelDosya = Path.Combine(yerelHedef, oge.Name);
                 // "../x" ya da kök yol gibi adlar hedef klasörün dışına yazamaz
                 if (!SftpProtocol.KlasorIcindeMi(yerelHedef, yerelDosya)) continue;
-                var uzakVarmi  = System.IO.File.Exists(yerelDosya);
+                var yerelVarmi = File.Exists(yerelDosya);
 
-                if (durum.GuncelKarar != CakismaKarari.HepsiniYaz && uzakVarmi)
+                if (durum.GuncelKarar != CakismaKarari.HepsiniYaz && yerelVarmi)
                 {
                     if (durum.GuncelKarar == CakismaKarari.HepsiniAtla) continue;
 

@@ -23,7 +23,7 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
             _istemci = null;
         }
 
-        var baglanti = YapılandırBaglanti(profil);
+        var baglanti = YapilandirBaglanti(profil);
         _istemci = new SftpClient(baglanti);
         _istemci.HostKeyReceived += (_, e) => e.CanTrust =
             SunucuAnahtariTanidikMi($"[{baglanti.Host}]:{baglanti.Port}", e.HostKeyName + " " + e.FingerPrintSHA256);
@@ -465,7 +465,7 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
     /// ServerProfile → SSH.NET ConnectionInfo.
     /// Hem parola hem de key-based auth destekler.
     /// </summary>
-    private static ConnectionInfo YapılandırBaglanti(ServerProfile profil)
+    private static ConnectionInfo YapilandirBaglanti(ServerProfile profil)
     {
         var port = profil.Port > 0 ? profil.Port : 22;
 

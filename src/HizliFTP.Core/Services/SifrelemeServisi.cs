@@ -13,7 +13,7 @@ public static class SifrelemeServisi
     /// <summary>
     /// PBKDF2 output length; 32 bytes selects AES-256.
     /// </summary>
-    private const int AnahtatBoyutu = 32;  // 256-bit
+    private const int AnahtarBoyutu = 32;  // 256-bit
     private const int TuzBoyutu = 16;
     private const int NonceBoyutu = 12;    // AES-GCM standart nonce
     private const int EtiketBoyutu = 16;
@@ -128,7 +128,7 @@ public static class SifrelemeServisi
             tuz,
             PbkdfIterasyon,
             HashAlgorithmName.SHA256,
-            AnahtatBoyutu);
+            AnahtarBoyutu);
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ public static class SifrelemeServisi
             if (!OperatingSystem.IsWindows())
                 secenekler.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
             using var akis = new FileStream(dosya, secenekler);
-            akis.Write(Encoding.UTF8.GetBytes(Convert.ToBase64String(RandomNumberGenerator.GetBytes(AnahtatBoyutu))));
+            akis.Write(Encoding.UTF8.GetBytes(Convert.ToBase64String(RandomNumberGenerator.GetBytes(AnahtarBoyutu))));
         }
         return File.ReadAllText(dosya);
     }

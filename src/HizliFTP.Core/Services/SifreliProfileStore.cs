@@ -125,11 +125,11 @@ public class SifreliProfileStore : IProfileStore
             throw new FileNotFoundException("İçe aktarılacak dosya bulunamadı.", kaynakDosya);
 
         var disaAktarimJson = await File.ReadAllTextAsync(kaynakDosya, Encoding.UTF8);
-        var modul = JsonSerializer.Deserialize<DisaAktarimModeli>(disaAktarimJson, _jsonAyarlari)
-                    ?? throw new InvalidDataException("Geçersiz .hftp dosyası.");
+        var disaAktarimModeli = JsonSerializer.Deserialize<DisaAktarimModeli>(disaAktarimJson, _jsonAyarlari)
+                                ?? throw new InvalidDataException("Geçersiz .hftp dosyası.");
 
         // A null result from Coz is treated as a wrong password or a corrupted file.
-        var cozulmusJson = SifrelemeServisi.Coz(modul.SifreliIcerik, aktarimParolasi)
+        var cozulmusJson = SifrelemeServisi.Coz(disaAktarimModeli.SifreliIcerik, aktarimParolasi)
                            ?? throw new UnauthorizedAccessException("Dosya parolası yanlış veya dosya bozuk.");
 
         var gelenModeller = JsonSerializer.Deserialize<List<ProfilDepoModeli>>(cozulmusJson, _jsonAyarlari)
