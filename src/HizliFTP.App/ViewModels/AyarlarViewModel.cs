@@ -136,9 +136,9 @@ public partial class AyarlarViewModel : ViewModelBase
             // the field is non-empty; otherwise null goes to the store.
             var parola = AnaParolaAktif && !string.IsNullOrEmpty(AnaParola) ? AnaParola : null;
             await _profileStore.DisaAktarAsync(dosya.Path.LocalPath, parola);
-            DurumMesaji = $"Profiller dışa aktarıldı: {System.IO.Path.GetFileName(dosya.Path.LocalPath)}";
+            DurumMesaji = $"Profiller dışa aktarıldı: {Path.GetFileName(dosya.Path.LocalPath)}";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DurumMesaji = $"Dışa aktarma hatası: {ex.Message}";
         }
@@ -170,11 +170,11 @@ public partial class AyarlarViewModel : ViewModelBase
             DurumMesaji = $"{adet} profil içe aktarıldı.";
             ProfillerDegisti?.Invoke(this, EventArgs.Empty);
         }
-        catch (System.UnauthorizedAccessException)
+        catch (UnauthorizedAccessException)
         {
             DurumMesaji = "Hata: Dosya parolası yanlış.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DurumMesaji = $"İçe aktarma hatası: {ex.Message}";
         }

@@ -40,15 +40,15 @@ public partial class BantGenisligiViewModel : ViewModelBase
     {
         // Negative input is clamped to 0, which means unlimited; the cast truncates fractions, so
         // 12.9 becomes 12 KB/s.
-        var up = (int)System.Math.Max(0, YuklemeLimitiKbs);
-        var down = (int)System.Math.Max(0, IndirmeLimitiKbs);
+        var up = (int)Math.Max(0, YuklemeLimitiKbs);
+        var down = (int)Math.Max(0, IndirmeLimitiKbs);
 
         _servis.YuklemeLimitiKbs = up;
         _servis.IndirmeLimitiKbs = down;
 
         // Only an FTP protocol is given the new limits at once; other protocols only get the
         // stored values in the service.
-        if (AktifProtokol is Core.Protocols.FtpProtocolBase fp)
+        if (AktifProtokol is FtpProtocolBase fp)
         {
             fp.BantGenisligiAyarla(up, down);
         }

@@ -272,7 +272,7 @@ public partial class MainWindowViewModel : ViewModelBase
 					yerelDosya, uzakHedef,
 					cakismaKarari: CakismaKarari.SorSorulmadi,
 					cakismaSorCallback: async (dosyaAdi, kl) =>
-						await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+						await Dispatcher.UIThread.InvokeAsync(() =>
 							CakismaDiyalogu.SorAsync(dosyaAdi, kl)));
 			}
 			else
@@ -284,7 +284,7 @@ public partial class MainWindowViewModel : ViewModelBase
 				try { hedefVarMi = await protokol.UzaktaVarMiAsync(uzakHedef); } catch { }
 				if (hedefVarMi)
 				{
-					var karar = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+					var karar = await Dispatcher.UIThread.InvokeAsync(() =>
 						CakismaDiyalogu.SorAsync(ad, false));
 					// Only the two skip answers stop this single file. Every other answer goes on
 					// to overwrite.
@@ -298,7 +298,7 @@ public partial class MainWindowViewModel : ViewModelBase
 			}
 
 			Log.Ekle("Tamamlandı: " + ad);
-			await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
+			await Dispatcher.UIThread.InvokeAsync(async () =>
 				await UzakPane.YenileAsync());
 		}
 		catch (Exception ex)
@@ -325,7 +325,7 @@ public partial class MainWindowViewModel : ViewModelBase
 					uzakDosya, yerelHedef,
 					cakismaKarari: CakismaKarari.SorSorulmadi,
 					cakismaSorCallback: async (dosyaAdi, kl) =>
-						await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+						await Dispatcher.UIThread.InvokeAsync(() =>
 							CakismaDiyalogu.SorAsync(dosyaAdi, kl)));
 			}
 			else
@@ -334,7 +334,7 @@ public partial class MainWindowViewModel : ViewModelBase
 				// name does not count as a clash here.
 				if (File.Exists(yerelHedef))
 				{
-					var karar = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+					var karar = await Dispatcher.UIThread.InvokeAsync(() =>
 						CakismaDiyalogu.SorAsync(ad, false));
 					if (karar is CakismaKarari.Atla or CakismaKarari.HepsiniAtla)
 					{
@@ -346,7 +346,7 @@ public partial class MainWindowViewModel : ViewModelBase
 			}
 
 			Log.Ekle("Tamamlandı: " + ad);
-			await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
+			await Dispatcher.UIThread.InvokeAsync(async () =>
 				await YerelPane.YenileAsync());
 		}
 		catch (Exception ex)
@@ -481,7 +481,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		BantGenisligi.AktifProtokol = protokol;
 		// Bandwidth limits and FXP registration only apply to FTP-based protocols. Other protocols
 		// connect without them.
-		if (protokol is HizliFTP.Core.Protocols.FtpProtocolBase ftpBase)
+		if (protokol is FtpProtocolBase ftpBase)
 		{
 			ftpBase.BantGenisligiAyarla(
 				_bantGenisligiServisi.YuklemeLimitiKbs,
@@ -561,7 +561,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
 		foreach (var yol in liste)
 		{
-			var ad = System.IO.Path.GetFileName(yol);
+			var ad = Path.GetFileName(yol);
 			var uzakYol = hedefDizin + "/" + ad;
 
 			if (Directory.Exists(yol))

@@ -40,7 +40,7 @@ public partial class ZamanlayiciGorevViewModel : ViewModelBase
 
     /// <summary>Liste satırı için kompakt özet.</summary>
     public string KisaAd
-        => $"{System.IO.Path.GetFileName(YerelKlasor.TrimEnd('/', '\\'))} → {UzakKlasor}  @ {HedefZamanMetni}";
+        => $"{Path.GetFileName(YerelKlasor.TrimEnd('/', '\\'))} → {UzakKlasor}  @ {HedefZamanMetni}";
 
     /// <summary>Çalışmış mı? (bugün).</summary>
     public DateTime? SonCalisma { get; set; }

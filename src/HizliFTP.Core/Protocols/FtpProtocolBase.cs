@@ -91,7 +91,7 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
                 SonDegistirme  = i.Modified == default ? null : i.Modified.ToUniversalTime(),
                 KlasorMu       = i.Type == FtpObjectType.Directory,
                 Izinler        = i.Chmod > 0 ? i.Chmod.ToString() : null,
-                SembolikBag    = (i.Type == FtpObjectType.Link),
+                SembolikBag    = i.Type == FtpObjectType.Link,
                 BagHedefi      = i.LinkTarget,
             })
             .OrderBy(x => !x.KlasorMu)   // önce klasörler

@@ -440,7 +440,7 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
         }
     }
 
-    public async ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
         if (_istemci is not null)
         {
@@ -450,7 +450,7 @@ public sealed class SftpProtocol : ITransferProtocol, IAsyncDisposable
         }
 
         GC.SuppressFinalize(this);
-        await Task.CompletedTask;
+        return ValueTask.CompletedTask;
     }
 
     // ---- Yardımcı metodlar ----

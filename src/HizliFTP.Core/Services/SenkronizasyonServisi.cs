@@ -26,7 +26,7 @@ public sealed class SenkronizasyonServisi
 
         // A failed remote listing ends the comparison with its error, rather than reporting every
         // local file as local-only.
-        IReadOnlyList<Models.RemoteItem> uzakDosyalar = await protokol.ListeleAsync(uzakKlasor, iptal);
+        var uzakDosyalar = await protokol.ListeleAsync(uzakKlasor, iptal);
 
         // Names are matched case-insensitively; of two remote files differing only by case, the
         // first one listed is matched.
