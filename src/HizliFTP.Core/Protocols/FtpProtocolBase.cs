@@ -231,10 +231,10 @@ public abstract class FtpProtocolBase : ITransferProtocol, IAsyncDisposable
     public async Task<bool> UzaktaVarMiAsync(string uzakYol, CancellationToken iptal = default)
     {
         IstemciKontrol();
-        var dosya = await _istemci!.FileExists(uzakYol, iptal);
-        if (!dosya)
-            dosya = await _istemci!.DirectoryExists(uzakYol, iptal);
-        return dosya;
+        var varMi = await _istemci!.FileExists(uzakYol, iptal);
+        if (!varMi)
+            varMi = await _istemci!.DirectoryExists(uzakYol, iptal);
+        return varMi;
     }
 
     // ── BANT GENİŞLİĞİ SINIRLAMASI ──────────────────────────────────────
